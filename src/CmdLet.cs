@@ -1280,7 +1280,7 @@ namespace BribeVio
                 command = new Command("Get-ExchangeServer");
                 cmdlet = new EMSCmdLet();
                 cmdlet.SetCommand(command);
-                sb = (ScriptBlock)invokeCommand.Invoke("{$_.Name -eq '" + EscapeScriptLiteral(sServerName) + "'}")[0].BaseObject;
+                sb = (ScriptBlock)invokeCommand.Invoke("{$_.Name -eq '" + EscapeScriptLiteral(sServerName.Split('.')[0]) + "'}")[0].BaseObject;
                 cmdlet.CmdletName = CmdLetName.CheckExchangeVersion;
                 iExchangeVersionEntity = (ExchangeVersionEntity)ExecuteCmdlet();
             }
@@ -1677,21 +1677,15 @@ namespace BribeVio
             bool bRetVal = false;
             try
             {
-                cmd = new Command(scriptFile, true);
-                cmd.Parameters.Add("force");
-                cmd.Parameters.Add("RDB_db3e3f2e-79db-430f-b8ae-520f79f5c51f");
+                cmd = new Command(scriptFile, false);
+                cmd.Parameters.Add(param1);
+                cmd.Parameters.Add(null, param2);
                 cmdlet = new EMSCmdLet();
                 cmdlet.SetCommand(cmd);
                 cmdlet.CmdletName = CmdLetName.ResetSearchIndex;
 
-                if (((SearchRecoveryDBResultEntity)ExecuteCmdlet()) != null)
-                {
-                    bRetVal = true;
-                }
-                else
-                {
-                    bRetVal = false;
-                }
+                ExecuteCmdlet();
+                bRetVal = true;
             }
             catch (Exception e)
             {
@@ -1743,7 +1737,7 @@ namespace BribeVio
                     cmd.Parameters.Add("Senders", search.Senders);
 
                 if (search.Recipients != null)
-                    cmd.Parameters.Add("Recepients", search.Recipients);
+                    cmd.Parameters.Add("Recipients", search.Recipients);
 
 
                 cmdlet = new EMSCmdLet();
@@ -2536,8 +2530,8 @@ namespace BribeVio
             {
                 if (service == null)
                     Initialize(serverName, username, password);
-                if (!sDownloadPath.EndsWith("\\"))
-                    sDownloadPath = sDownloadPath.Insert(sDownloadPath.Length, "\\");
+                if (!sDownloadPath.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
+                    sDownloadPath = sDownloadPath.Insert(sDownloadPath.Length, System.IO.Path.DirectorySeparatorChar.ToString());
                 foreach (string sID in arrMailID)
                 {
                     id = new Microsoft.Exchange.WebServices.Data.ItemId(sID);
@@ -2589,12 +2583,12 @@ namespace BribeVio
                                         {
                                             if (nCount1 == 1)
                                             {
-                                                destinationPath = sDownloadPath + "\\" + System.IO.Path.GetFileNameWithoutExtension(sAttachmentName) + " - Copy" + System.IO.Path.GetExtension(sAttachmentName);
+                                                destinationPath = sDownloadPath + System.IO.Path.GetFileNameWithoutExtension(sAttachmentName) + " - Copy" + System.IO.Path.GetExtension(sAttachmentName);
                                                 fIn = new System.IO.FileStream(destinationPath, System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite);
                                             }
                                             else if (nCount1 > 1)
                                             {
-                                                destinationPath = sDownloadPath + "\\" + System.IO.Path.GetFileNameWithoutExtension(sAttachmentName) + " - Copy (" + nCount1.ToString() + ") " + System.IO.Path.GetExtension(sAttachmentName);
+                                                destinationPath = sDownloadPath + System.IO.Path.GetFileNameWithoutExtension(sAttachmentName) + " - Copy (" + nCount1.ToString() + ") " + System.IO.Path.GetExtension(sAttachmentName);
                                                 fIn = new System.IO.FileStream(destinationPath, System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite);
                                             }
                                         }
@@ -3426,14 +3420,14 @@ namespace BribeVio
                     findFolderResults = service.FindFolders(parentFolderId, new FolderView(Int32.MaxValue) { Traversal = FolderTraversal.Deep });
                     foreach (Folder folder in findFolderResults)// one level folders(mailboxes) under main folder
                     {
-                        // The mailbox name is the second dash-separated part of "Recovery -
+                        // The mailbox name is everything after the first dash of "Recovery -
                         // <mailbox>", trimmed. For example, "Recovery - Sales" gives "Sales".
                         // Folders without a dash are skipped.
                         arrFolderDetails = folder.DisplayName.Split(new char[] { '-' });
                         s = "";
                         if (arrFolderDetails != null && arrFolderDetails.Length > 1)
                         {
-                            s = arrFolderDetails[1].Trim();
+                            s = string.Join("-", arrFolderDetails, 1, arrFolderDetails.Length - 1).Trim();
                         }
                         if (s == "")
                             continue;
