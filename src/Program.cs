@@ -207,7 +207,12 @@ namespace BribeVio
                 List<string> arrElements = new List<string>();
                 foreach (object element in (IEnumerable)value)
                 {
-                    arrElements.Add(value is EmailAddress[] ? ((EmailAddress)element).Address : Format(element));
+                    if (element is EmailAddress)
+                        arrElements.Add(((EmailAddress)element).Address);
+                    else if (element is IEntity)
+                        arrElements.Add("{" + Format(element) + "}");
+                    else
+                        arrElements.Add(Format(element));
                 }
                 return string.Join(",", arrElements);
             }
