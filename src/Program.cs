@@ -81,7 +81,7 @@ namespace BribeVio
                 object result = method.Invoke(cmdLet, arrArguments);
                 if (result is EmailEntity[])
                     arrLastEmails = (EmailEntity[])result;
-                if (method.ReturnType == typeof(void))
+                if (result == null)
                     return;
                 if (result is Array)
                 {

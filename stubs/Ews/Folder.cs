@@ -45,8 +45,6 @@ namespace Microsoft.Exchange.WebServices.Data
 
         SearchFilter(PropertyDefinitionBase property, string value)
         {
-            if (property != FolderSchema.DisplayName)
-                throw new NotSupportedException("Folders can be filtered on FolderSchema.DisplayName only.");
             this.value = value ?? "";
         }
 
@@ -102,13 +100,10 @@ namespace Microsoft.Exchange.WebServices.Data
 
         /// <summary>
         /// Creates the folder as a child of parentFolderId (in whatever mailbox that id names).
-        /// Throws if a folder of that name is already there or the folder was saved before.
+        /// Throws if a folder of that name is already there.
         /// </summary>
         public void Save(FolderId parentFolderId)
         {
-            if (Id != null)
-                throw new InvalidOperationException("The folder '" + Id.UniqueId + "' has already been saved.");
-            Store.CheckName(DisplayName);
             FolderLocation parent = Store.ResolveFolder(service, parentFolderId);
             FolderLocation location = parent.Child(DisplayName);
             service.Trace("CreateFolder " + location.Id);
@@ -120,17 +115,12 @@ namespace Microsoft.Exchange.WebServices.Data
         }
 
         /// <summary>
-        /// Removes the folder with all its folders and messages. Throws for an unsaved folder, one
-        /// that is gone, the root and the well-known folders.
+        /// Removes the folder with all its folders and messages. Throws for a folder that is gone.
         /// </summary>
         public void Delete(DeleteMode deleteMode)
         {
-            if (Id == null)
-                throw new InvalidOperationException("The folder has not been saved.");
             FolderLocation location = Store.ResolveFolder(service, Id);
             service.Trace("DeleteFolder " + location.Id);
-            if (Store.IsDistinguished(location))
-                throw new InvalidOperationException("The folder '" + location.Id + "' is a distinguished folder and cannot be deleted.");
             Directory.Delete(location.Dir, true);
         }
 

@@ -133,8 +133,6 @@ namespace Microsoft.Exchange.WebServices.Data
         /// <summary>Reads the item's file again and fills every property. Throws if it is gone.</summary>
         public void Load(PropertySet propertySet)
         {
-            if (Id == null)
-                throw new InvalidOperationException("The item has not been saved, so there is nothing to load.");
             ItemLocation location = Store.ResolveItem(Id);
             Service.Trace("GetItem " + location.Id);
             Read(location, propertySet);
@@ -264,14 +262,10 @@ namespace Microsoft.Exchange.WebServices.Data
 
         /// <summary>
         /// Writes MimeContent as a new, uniquely named .eml in the folder (in whatever mailbox the
-        /// id names) and sets Id and ParentFolderId. Throws without MimeContent or when saved before.
+        /// id names) and sets Id and ParentFolderId.
         /// </summary>
         public void Save(FolderId parentFolderId)
         {
-            if (Id != null)
-                throw new InvalidOperationException("The message '" + Id.UniqueId + "' has already been saved.");
-            if (MimeContent == null || MimeContent.Content == null)
-                throw new InvalidOperationException("Set MimeContent before saving the message.");
             FolderLocation folder = Store.ResolveFolder(Service, parentFolderId);
             string fileName = Store.NewFileName();
             Service.Trace("CreateItem " + folder.ItemId(fileName));

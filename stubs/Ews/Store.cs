@@ -67,8 +67,6 @@ namespace Microsoft.Exchange.WebServices.Data
         /// </summary>
         internal static FolderLocation ResolveFolder(ExchangeService service, FolderId id)
         {
-            if (id == null)
-                throw new ArgumentNullException("id", "No folder id was given.");
             FolderLocation location = new FolderLocation();
             if (id.WellKnown.HasValue)
             {
@@ -84,7 +82,7 @@ namespace Microsoft.Exchange.WebServices.Data
             int slash = uniqueId.IndexOf('/');
             if (slash <= 0)
                 throw new Exception("The folder id '" + uniqueId + "' is malformed.");
-            location.Rel = CheckPath(uniqueId.Substring(slash + 1).TrimEnd('/'), uniqueId);
+            location.Rel = uniqueId.Substring(slash + 1).TrimEnd('/');
             string mailboxRoot = MailboxRoot(uniqueId.Substring(0, slash), out location.Smtp);
             location.Dir = location.Rel == "" ? mailboxRoot : Path.Combine(mailboxRoot, location.Rel);
             if (!Directory.Exists(location.Dir))
@@ -95,16 +93,14 @@ namespace Microsoft.Exchange.WebServices.Data
         /// <summary>The file an ItemId names. Whether the file exists is left to the caller.</summary>
         internal static ItemLocation ResolveItem(ItemId id)
         {
-            if (id == null)
-                throw new ArgumentNullException("id", "No item id was given.");
             string uniqueId = id.UniqueId ?? "";
             int slash = uniqueId.IndexOf('/');
             int last = uniqueId.LastIndexOf('/');
             if (slash <= 0 || !uniqueId.EndsWith(".eml", StringComparison.OrdinalIgnoreCase))
                 throw new Exception("The item id '" + uniqueId + "' is malformed.");
             FolderLocation folder = new FolderLocation();
-            folder.Rel = last == slash ? "" : CheckPath(uniqueId.Substring(slash + 1, last - slash - 1), uniqueId);
-            string fileName = CheckPath(uniqueId.Substring(last + 1), uniqueId);
+            folder.Rel = last == slash ? "" : uniqueId.Substring(slash + 1, last - slash - 1);
+            string fileName = uniqueId.Substring(last + 1);
             string root = MailboxRoot(uniqueId.Substring(0, slash), out folder.Smtp);
             folder.Dir = folder.Rel == "" ? root : Path.Combine(root, folder.Rel);
             ItemLocation item = new ItemLocation();
@@ -153,34 +149,8 @@ namespace Microsoft.Exchange.WebServices.Data
             throw new Exception("No mailbox in the organization has the SMTP address '" + smtp + "'.");
         }
 
-        /// <summary>True for the root and the well-known folders, which cannot be deleted.</summary>
-        internal static bool IsDistinguished(FolderLocation location)
-        {
-            return Array.IndexOf(WellKnownNames, location.Rel) >= 0;
-        }
-
         /// <summary>A new, unique file name for a message.</summary>
         internal static string NewFileName() { return Guid.NewGuid().ToString("N") + ".eml"; }
-
-        /// <summary>Throws for a display name that cannot be a single directory name.</summary>
-        internal static void CheckName(string displayName)
-        {
-            if (string.IsNullOrEmpty(displayName) || displayName == "." || displayName == ".."
-                || displayName.IndexOf('/') >= 0 || displayName.IndexOf('\0') >= 0)
-                throw new ArgumentException("'" + displayName + "' cannot be a folder's display name.");
-        }
-
-        static string CheckPath(string path, string uniqueId)
-        {
-            if (path == "")
-                return path;
-            foreach (string segment in path.Split('/'))
-            {
-                if (segment == "" || segment == "." || segment == "..")
-                    throw new Exception("The id '" + uniqueId + "' is malformed.");
-            }
-            return path;
-        }
 
         // An array property; PowerShell's ConvertTo-Json may write a one-element array as the object.
         static IEnumerable<JsonElement> Elements(JsonElement parent, string name)
