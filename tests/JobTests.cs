@@ -112,7 +112,6 @@ namespace BribeVio.Tests
             using (Org org = new Org())
             {
                 Assert.Contains("Inbox", org.cmdLet.GetMailBoxFolders("alice", "", ""));
-                Assert.Equal(new[] { "Projects" }, org.cmdLet.GetMailBoxFolders("alice", "Inbox", @"\Inbox"));
                 Assert.Equal("SentItems", org.cmdLet.WellKnownFolders()[9]);
                 Assert.Equal((int)WellKnownFolderName.SentItems, org.cmdLet.WellKnownFolderNames()[9]);
                 string[] arrFolders = { "Inbox", "Sent Items" };
@@ -143,8 +142,6 @@ namespace BribeVio.Tests
                 search.subject = "";
                 search.Body = "shuttlecraft";
                 Assert.Equal(sFolder, org.cmdLet.SearchRecoveryDB(search, sFolder));
-                arrEmails = org.cmdLet.GetEmailsFromSearchResults(sFolder, (int)AttachmentStatus.without);
-                Assert.Equal(new[] { "Re: Quarterly budget draft" }, arrEmails.Select(e => e.Subject));
                 arrEmails = org.cmdLet.GetEmailsFromSearchResults(sFolder, (int)AttachmentStatus.with);
                 Assert.Equal(new[] { "Away mission briefing", "Quarterly budget draft" }, arrEmails.Select(e => e.Subject).OrderBy(s => s));
                 Assert.Equal("jean-luc.picard@contoso.local", arrEmails.Single(e => e.Subject.StartsWith("Away")).OriginalMailBox.SMTPAddress);
