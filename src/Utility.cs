@@ -132,13 +132,14 @@ namespace BribeVio
 
         /// <summary>
         /// Clears the checkpoint, log and reserve files of an earlier mount from the database
-        /// folder, so that the recovery database starts from the database file alone.
+        /// folder, so that the recovery database starts from the database file alone. The paths
+        /// are the mailbox server's, as the account of the mail server credentials reaches them.
         /// </summary>
         public static void CleanDatabaseFolder(string sDomain, string sUser, string sPassword, string sServerName, string sEdbFilePath, string sLogFolderPath)
         {
             try
             {
-                string sDBFolder = Path.GetDirectoryName(GetServerPath(sServerName, sEdbFilePath));
+                string sDBFolder = Path.GetDirectoryName(sEdbFilePath);
                 string[] arrPatterns = { "*.chk", "*.log", "*.jrs" };
                 foreach (string sPattern in arrPatterns)
                 {
@@ -158,14 +159,14 @@ namespace BribeVio
 
         /// <summary>
         /// Makes a fresh folder for the recovery database's own logs under the given log folder and
-        /// returns it as the server sees it.
+        /// returns it.
         /// </summary>
         public static string CreateFolder(string sDomain, string sUser, string sPassword, string sServerName, string sFolderPath)
         {
             string sNewFolder = sFolderPath.TrimEnd('\\', '/') + "/RDB_Logs_" + DateTime.Now.ToString("yyyyMMddHHmmss");
             try
             {
-                Directory.CreateDirectory(GetServerPath(sServerName, sNewFolder));
+                Directory.CreateDirectory(sNewFolder);
             }
             catch (Exception e)
             {
@@ -174,18 +175,6 @@ namespace BribeVio
                 throw e;
             }
             return sNewFolder;
-        }
-
-        /// <summary>
-        /// A drive or UNC path is kept; any other path is taken on the server's share.
-        /// </summary>
-        static string GetServerPath(string sServerName, string sPath)
-        {
-            if (!(sPath.Length >= 2 && sPath[1] == ':') && !sPath.StartsWith(@"\\"))
-            {
-                sPath = @"\\" + sServerName + @"\" + sPath;
-            }
-            return sPath;
         }
     }
 }

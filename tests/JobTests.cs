@@ -125,9 +125,7 @@ namespace BribeVio.Tests
         {
             using (Org org = new Org())
             {
-                SearchRecoveryDBEntity search = new SearchRecoveryDBEntity();
-                search.recoveryDBName = org.MountRecoveryDB("EX2010");
-                search.recoveryMailboxName = "Alice Smith";
+                SearchRecoveryDBEntity search = Org.Search(org.MountRecoveryDB("EX2010"), "Alice Smith");
                 search.subject = "budget";
                 string sFolder = org.cmdLet.SearchRecoveryDB(search);
                 Assert.StartsWith("Recovery_", sFolder);
@@ -153,12 +151,7 @@ namespace BribeVio.Tests
         {
             using (Org org = new Org("EX2013"))
             {
-                SearchRecoveryDBEntity search = new SearchRecoveryDBEntity();
-                search.recoveryDBName = org.MountRecoveryDB("EX2013");
-                search.recoveryMailboxName = "Jean-Luc Picard";
-                search.arrSourceMailboxesEntity.arrMailBoxes = new[] { "Jean-Luc Picard" };
-                search.startDate = new DateTime(2026, 1, 1);
-                search.endDate = new DateTime(2026, 12, 31);
+                SearchRecoveryDBEntity search = Org.Search(org.MountRecoveryDB("EX2013"), "Jean-Luc Picard");
                 string sFolder = org.cmdLet.SearchRecoveryDB2013(search, "Jean-Luc Picard");
                 Assert.True(org.cmdLet.IsMailboxAlreadyRestored("Jean-Luc Picard"));
                 Assert.Equal(sFolder, org.cmdLet.SearchRecoveryDB2013(search, "Jean-Luc Picard"));
@@ -194,9 +187,7 @@ namespace BribeVio.Tests
         {
             using (Org org = new Org())
             {
-                SearchRecoveryDBEntity search = new SearchRecoveryDBEntity();
-                search.recoveryDBName = org.MountRecoveryDB("EX2010");
-                search.recoveryMailboxName = "Alice Smith";
+                SearchRecoveryDBEntity search = Org.Search(org.MountRecoveryDB("EX2010"), "Alice Smith");
                 search.subject = "budget";
                 EmailEntity[] arrEmails = org.cmdLet.GetEmailsFromSearchResults(org.cmdLet.SearchRecoveryDB(search));
                 Assert.Equal(2, org.cmdLet.RestoreEmailsToOriginal(arrEmails, "Recovered"));
@@ -218,9 +209,7 @@ namespace BribeVio.Tests
         {
             using (Org org = new Org())
             {
-                SearchRecoveryDBEntity search = new SearchRecoveryDBEntity();
-                search.recoveryDBName = org.MountRecoveryDB("EX2010");
-                search.recoveryMailboxName = "Alice Smith";
+                SearchRecoveryDBEntity search = Org.Search(org.MountRecoveryDB("EX2010"), "Alice Smith");
                 search.subject = "budget";
                 EmailEntity[] arrEmails = org.cmdLet.GetEmailsFromSearchResults(org.cmdLet.SearchRecoveryDB(search));
                 string sDownload = Path.Combine(org.sFolder, "download");
@@ -235,9 +224,7 @@ namespace BribeVio.Tests
         {
             using (Org org = new Org())
             {
-                SearchRecoveryDBEntity search = new SearchRecoveryDBEntity();
-                search.recoveryDBName = org.MountRecoveryDB("EX2010");
-                search.recoveryMailboxName = "Alice Smith";
+                SearchRecoveryDBEntity search = Org.Search(org.MountRecoveryDB("EX2010"), "Alice Smith");
                 string sFolder = org.cmdLet.SearchRecoveryDB(search);
                 string sOther = org.cmdLet.SearchRecoveryDB(search);
                 Assert.Equal(5, org.Messages(sDiscovery, sFolder).Length);
@@ -319,9 +306,7 @@ namespace BribeVio.Tests
         {
             using (Org org = new Org())
             {
-                SearchRecoveryDBEntity search = new SearchRecoveryDBEntity();
-                search.recoveryDBName = org.MountRecoveryDB("EX2010");
-                search.recoveryMailboxName = "Alice Smith";
+                SearchRecoveryDBEntity search = Org.Search(org.MountRecoveryDB("EX2010"), "Alice Smith");
                 Controller.bCancelSearch = true;
                 Exception e = Assert.Throws<Exception>(() => org.cmdLet.SearchRecoveryDB(search));
                 Assert.Equal("user cancelled the search operation.", e.Message);

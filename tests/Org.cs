@@ -91,6 +91,18 @@ namespace BribeVio.Tests
             return sRDBName;
         }
 
+        /// <summary>A search of one mailbox in 2026.</summary>
+        internal static SearchRecoveryDBEntity Search(string sRDBName, string sMailbox)
+        {
+            SearchRecoveryDBEntity search = new SearchRecoveryDBEntity();
+            search.recoveryDBName = sRDBName;
+            search.recoveryMailboxName = sMailbox;
+            search.arrSourceMailboxesEntity.arrMailBoxes = new[] { sMailbox };
+            search.startDate = new DateTime(2026, 1, 1);
+            search.endDate = new DateTime(2026, 12, 31);
+            return search;
+        }
+
         internal void EditOrg(string sOld, string sNew)
         {
             string sPath = Path.Combine(sFolder, "org.json");

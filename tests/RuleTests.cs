@@ -8,17 +8,6 @@ namespace BribeVio.Tests
     /// <summary>The rules, branches and error paths the jobs rest on.</summary>
     public class RuleTests
     {
-        static SearchRecoveryDBEntity Search(string sRDBName, string sMailbox)
-        {
-            SearchRecoveryDBEntity search = new SearchRecoveryDBEntity();
-            search.recoveryDBName = sRDBName;
-            search.recoveryMailboxName = sMailbox;
-            search.arrSourceMailboxesEntity.arrMailBoxes = new[] { sMailbox };
-            search.startDate = new DateTime(2026, 1, 1);
-            search.endDate = new DateTime(2026, 12, 31);
-            return search;
-        }
-
         static string[] Subjects(EmailEntity[] arrEmails)
         {
             return arrEmails.Select(e => e.Subject).OrderBy(s => s).ToArray();
@@ -50,14 +39,14 @@ namespace BribeVio.Tests
             // stays. Against Exchange 2013 every part is kept.
             using (Org org = new Org())
             {
-                string sFolder = org.cmdLet.SearchRecoveryDB(Search(org.MountRecoveryDB("EX2010"), "Jean-Luc Picard"));
+                string sFolder = org.cmdLet.SearchRecoveryDB(Org.Search(org.MountRecoveryDB("EX2010"), "Jean-Luc Picard"));
                 MailBoxEntity mailbox = org.cmdLet.GetEmailsFromSearchResults(sFolder)[0].OriginalMailBox;
                 Assert.Equal("Jean-Luc Picard", mailbox.Name);
                 Assert.Equal("jean-luc.picard@contoso.local", mailbox.SMTPAddress);
             }
             using (Org org = new Org("EX2013"))
             {
-                string sFolder = org.cmdLet.SearchRecoveryDB(Search(org.MountRecoveryDB("EX2013"), "Jean-Luc Picard"));
+                string sFolder = org.cmdLet.SearchRecoveryDB(Org.Search(org.MountRecoveryDB("EX2013"), "Jean-Luc Picard"));
                 MailBoxEntity mailbox = org.cmdLet.GetEmailsFromSearchResults(sFolder)[0].OriginalMailBox;
                 Assert.StartsWith("Jean-Luc Picard - ", mailbox.Name);
                 Assert.Null(mailbox.SMTPAddress);
@@ -69,7 +58,7 @@ namespace BribeVio.Tests
         {
             using (Org org = new Org())
             {
-                string sFolder = org.cmdLet.SearchRecoveryDB(Search(org.MountRecoveryDB("EX2010"), "Alice Smith"));
+                string sFolder = org.cmdLet.SearchRecoveryDB(Org.Search(org.MountRecoveryDB("EX2010"), "Alice Smith"));
                 EmailEntity[] arrWith = org.cmdLet.GetEmailsFromSearchResults(sFolder, (int)AttachmentStatus.with);
                 EmailEntity[] arrWithout = org.cmdLet.GetEmailsFromSearchResults(sFolder, (int)AttachmentStatus.without);
                 EmailEntity[] arrAll = org.cmdLet.GetEmailsFromSearchResults(sFolder, (int)AttachmentStatus.withAndwithout);
@@ -89,10 +78,10 @@ namespace BribeVio.Tests
             using (Org org = new Org("EX2013"))
             {
                 string sRDBName = org.MountRecoveryDB("EX2013");
-                string sFolder = org.cmdLet.SearchRecoveryDB2013(Search(sRDBName, "Alice Smith"), "Alice Smith");
+                string sFolder = org.cmdLet.SearchRecoveryDB2013(Org.Search(sRDBName, "Alice Smith"), "Alice Smith");
                 Func<Action<SearchRecoveryDBEntity>, int, string[]> find = (criteria, nAttachmentStatus) =>
                 {
-                    SearchRecoveryDBEntity search = Search(sRDBName, "Alice Smith");
+                    SearchRecoveryDBEntity search = Org.Search(sRDBName, "Alice Smith");
                     criteria(search);
                     EmailEntity[] arrEmails = org.cmdLet.GetEmailsFromRestoredMailBoxes(search, sFolder, nAttachmentStatus);
                     return arrEmails == null ? null : Subjects(arrEmails);
@@ -118,7 +107,7 @@ namespace BribeVio.Tests
         {
             using (Org org = new Org())
             {
-                SearchRecoveryDBEntity search = Search(org.MountRecoveryDB("EX2010"), "Jean-Luc Picard");
+                SearchRecoveryDBEntity search = Org.Search(org.MountRecoveryDB("EX2010"), "Jean-Luc Picard");
                 search.subject = "Away mission";
                 string sId = org.cmdLet.GetEmailsFromSearchResults(org.cmdLet.SearchRecoveryDB(search)).Single().Id;
                 string sDownload = Path.Combine(org.sFolder, "download");
