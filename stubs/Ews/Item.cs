@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using MimeKit;
-using MimeKit.Text;
 
 namespace Microsoft.Exchange.WebServices.Data
 {
@@ -135,10 +134,10 @@ namespace Microsoft.Exchange.WebServices.Data
         {
             ItemLocation location = Store.ResolveItem(Id);
             Service.Trace("GetItem " + location.Id);
-            Read(location, propertySet);
+            Read(location);
         }
 
-        internal void Read(ItemLocation location, PropertySet propertySet)
+        internal void Read(ItemLocation location)
         {
             if (!File.Exists(location.File))
                 throw new Exception("The item '" + location.Id + "' was not found in the store.");
@@ -151,7 +150,7 @@ namespace Microsoft.Exchange.WebServices.Data
             ParentFolderId = new FolderId(location.Folder.Id);
             MimeContent = new MimeContent("utf-8", bytes);
             Subject = message.Subject;
-            Body = new MessageBody(BodyText(message, propertySet == null ? null : propertySet.RequestedBodyType));
+            Body = new MessageBody(BodyText(message));
 
             List<Attachment> attachments = new List<Attachment>();
             foreach (MimeEntity entity in message.BodyParts)
@@ -166,14 +165,7 @@ namespace Microsoft.Exchange.WebServices.Data
             Attachments = new AttachmentCollection(attachments);
             HasAttachments = attachments.Count > 0;
 
-            Importance = Importance.Normal;
-            string xPriority = message.Headers["X-Priority"];
-            if (message.Headers.Contains("Importance"))
-                Importance = message.Importance == MessageImportance.High ? Importance.High : message.Importance == MessageImportance.Low ? Importance.Low : Importance.Normal;
-            else if (xPriority != null && (xPriority.Trim().StartsWith("1") || xPriority.Trim().StartsWith("2")))
-                Importance = Importance.High;
-            else if (xPriority != null && (xPriority.Trim().StartsWith("4") || xPriority.Trim().StartsWith("5")))
-                Importance = Importance.Low;
+            Importance = message.Importance == MessageImportance.High ? Importance.High : message.Importance == MessageImportance.Low ? Importance.Low : Importance.Normal;
 
             // MimeKit keeps Content-* headers on the body entity.
             string language = message.Headers["Content-Language"] ?? (message.Body == null ? null : message.Body.Headers["Content-Language"]);
@@ -189,43 +181,10 @@ namespace Microsoft.Exchange.WebServices.Data
 
         internal virtual void Fill(MimeMessage message) { }
 
-        static string BodyText(MimeMessage message, BodyType? bodyType)
+        // The body as text, the only body type the callers ask for; an HTML-only body comes as it is.
+        static string BodyText(MimeMessage message)
         {
-            string text = message.TextBody;
-            string html = message.HtmlBody;
-            if (bodyType == BodyType.Text)
-            {
-                if (text == null && html != null)
-                    text = HtmlToPlainText(html);
-                return text ?? "";
-            }
-            if (html == null && text != null && bodyType == BodyType.HTML)
-                html = new TextToHtml().Convert(text);
-            return html ?? text ?? "";
-        }
-
-        // The text of an HTML body: the character data, a line break for each block tag, without
-        // the head, style and script parts.
-        static string HtmlToPlainText(string html)
-        {
-            StringBuilder text = new StringBuilder();
-            HtmlTokenizer tokenizer = new HtmlTokenizer(new StringReader(html));
-            HtmlToken token;
-            bool skip = false;
-            while (tokenizer.ReadNextToken(out token))
-            {
-                if (token.Kind == HtmlTokenKind.Data && !skip)
-                    text.Append(((HtmlDataToken)token).Data);
-                else if (token.Kind == HtmlTokenKind.Tag)
-                {
-                    HtmlTagToken tag = (HtmlTagToken)token;
-                    if (tag.Id == HtmlTagId.Head || tag.Id == HtmlTagId.Style || tag.Id == HtmlTagId.Script)
-                        skip = !tag.IsEndTag;
-                    else if (tag.Id == HtmlTagId.Br || tag.Id == HtmlTagId.P || tag.Id == HtmlTagId.Div || tag.Id == HtmlTagId.TR || tag.Id == HtmlTagId.LI)
-                        text.Append('\n');
-                }
-            }
-            return text.ToString().Trim();
+            return message.TextBody ?? message.HtmlBody ?? "";
         }
     }
 
@@ -250,7 +209,7 @@ namespace Microsoft.Exchange.WebServices.Data
             ItemLocation location = Store.ResolveItem(id);
             service.Trace("GetItem " + location.Id);
             EmailMessage message = new EmailMessage(service);
-            message.Read(location, propertySet);
+            message.Read(location);
             return message;
         }
 

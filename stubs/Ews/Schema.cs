@@ -1,11 +1,11 @@
 // Stands in for the EWS Managed API (no EWS client library is served here): property
 // definitions, property sets and item views. Over the stand-in organization's mailbox folders a
-// message is always read whole, so a property set only chooses the body type.
+// message is always read whole, its body as text, so a property set chooses nothing.
 namespace Microsoft.Exchange.WebServices.Data
 {
     public enum BasePropertySet { IdOnly }
 
-    public enum BodyType { HTML, Text }
+    public enum BodyType { Text }
 
     public enum MapiPropertyType { IntegerArray }
 
@@ -22,9 +22,7 @@ namespace Microsoft.Exchange.WebServices.Data
     }
 
     /// <summary>
-    /// The properties to load. Every property is loaded whatever the set names; the body is the
-    /// text part for BodyType.Text, the HTML part for BodyType.HTML, and HTML if there is one
-    /// when RequestedBodyType is not set.
+    /// The properties to load. Every property is loaded whatever the set names, the body as text.
     /// </summary>
     public class PropertySet
     {
@@ -32,7 +30,7 @@ namespace Microsoft.Exchange.WebServices.Data
 
         public PropertySet(params PropertyDefinitionBase[] additionalProperties) { }
 
-        public BodyType? RequestedBodyType { get; set; }
+        public BodyType RequestedBodyType { get; set; }
     }
 
     public class ItemView

@@ -115,7 +115,7 @@ namespace Microsoft.Exchange.WebServices.Data
                 location.File = file;
                 location.Id = folder.ItemId(Path.GetFileName(file));
                 EmailMessage message = new EmailMessage(this);
-                message.Read(location, view.PropertySet);
+                message.Read(location);
                 items.Add(message);
             }
             return new FindItemsResults<Item>(items);
