@@ -187,9 +187,7 @@ namespace BribeVio.Tests
         {
             using (Org org = new Org())
             {
-                SearchRecoveryDBEntity search = Org.Search(org.MountRecoveryDB("EX2010"), "Alice Smith");
-                search.subject = "budget";
-                EmailEntity[] arrEmails = org.cmdLet.GetEmailsFromSearchResults(org.cmdLet.SearchRecoveryDB(search));
+                EmailEntity[] arrEmails = org.FindBudgetMails();
                 Assert.Equal(2, org.cmdLet.RestoreEmailsToOriginal(arrEmails, "Recovered"));
                 string[] arrRestored = org.Messages("alice@contoso.local", "Recovered");
                 Assert.Equal(2, arrRestored.Length);
@@ -209,9 +207,7 @@ namespace BribeVio.Tests
         {
             using (Org org = new Org())
             {
-                SearchRecoveryDBEntity search = Org.Search(org.MountRecoveryDB("EX2010"), "Alice Smith");
-                search.subject = "budget";
-                EmailEntity[] arrEmails = org.cmdLet.GetEmailsFromSearchResults(org.cmdLet.SearchRecoveryDB(search));
+                EmailEntity[] arrEmails = org.FindBudgetMails();
                 string sDownload = Path.Combine(org.sFolder, "download");
                 Directory.CreateDirectory(sDownload);
                 Assert.Equal(1, org.cmdLet.DownloadFileAttachments(arrEmails, sDownload));

@@ -103,6 +103,14 @@ namespace BribeVio.Tests
             return search;
         }
 
+        /// <summary>Alice's two budget mails in the backup, found as the 2010 search finds them.</summary>
+        internal EmailEntity[] FindBudgetMails()
+        {
+            SearchRecoveryDBEntity search = Search(MountRecoveryDB("EX2010"), "Alice Smith");
+            search.subject = "budget";
+            return cmdLet.GetEmailsFromSearchResults(cmdLet.SearchRecoveryDB(search));
+        }
+
         internal void EditOrg(string sOld, string sNew)
         {
             string sPath = Path.Combine(sFolder, "org.json");
