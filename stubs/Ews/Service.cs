@@ -143,9 +143,9 @@ namespace Microsoft.Exchange.WebServices.Data
                     if (!File.Exists(source.File))
                         throw new Exception("The item '" + id.UniqueId + "' was not found in the store.");
                     File.Copy(source.File, Path.Combine(destination.Dir, Store.NewFileName()));
-                    responses.Add(new MoveCopyItemResponse(ServiceResult.Success, null));
+                    responses.Add(new MoveCopyItemResponse(ServiceResult.Success));
                 }
-                catch (Exception e) { responses.Add(new MoveCopyItemResponse(ServiceResult.Error, e.Message)); }
+                catch (Exception e) { Trace("CopyItems " + e.Message); responses.Add(new MoveCopyItemResponse(ServiceResult.Error)); }
             }
             return new ServiceResponseCollection<MoveCopyItemResponse>(responses);
         }
@@ -176,14 +176,12 @@ namespace Microsoft.Exchange.WebServices.Data
 
     public class MoveCopyItemResponse
     {
-        internal MoveCopyItemResponse(ServiceResult result, string errorMessage)
+        internal MoveCopyItemResponse(ServiceResult result)
         {
             Result = result;
-            ErrorMessage = errorMessage;
         }
 
         public ServiceResult Result { get; private set; }
-        public string ErrorMessage { get; private set; }
     }
 
     public class ServiceResponseCollection<TResponse> : IEnumerable<TResponse>

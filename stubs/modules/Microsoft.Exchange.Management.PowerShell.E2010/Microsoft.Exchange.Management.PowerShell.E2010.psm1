@@ -575,7 +575,7 @@ function Get-EventLog {
     if ($ComputerName) {
         $s = Find-Server $org $ComputerName
         if (-not $s) { Write-Error "The network path was not found: computer '$ComputerName'."; return }
-        $events = @($events | Where-Object { $_.MachineName -eq $s.Fqdn -or $_.MachineName -eq $s.Name })
+        $events = @($events | Where-Object { $_.MachineName -eq $s.Fqdn })
     }
     if ($LogName) { $events = @($events | Where-Object { $_.LogName -eq $LogName }) }
     foreach ($e in $events | Sort-Object { [int]$_.Index } -Descending) {
