@@ -123,8 +123,8 @@ namespace Microsoft.Exchange.WebServices.Data
 
         /// <summary>
         /// Copies each message file, under a new name, into the destination folder (which may be
-        /// in another mailbox). One response per id, in order: Error with a message for an id
-        /// whose file is not there. A destination that cannot be found throws.
+        /// in another mailbox). One response per id, in order: Error (traced) for an id whose file is
+        /// not there. A destination that cannot be found throws.
         /// </summary>
         public ServiceResponseCollection<MoveCopyItemResponse> CopyItems(IEnumerable<ItemId> itemIds, FolderId destinationFolderId)
         {
