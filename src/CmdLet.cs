@@ -2557,7 +2557,7 @@ namespace BribeVio
                                 // When the name is taken, existing files with the same base-name
                                 // prefix and extension are counted. For example, with "a.txt"
                                 // present: 1 match gives "a - Copy.txt", and 3 matches give "a -
-                                // Copy (3) .txt".
+                                // Copy (3).txt".
                                 Int32 nCount1 = 0;
                                 string[] files = Directory.GetFiles(sDownloadPath);
                                 string[] fileNames = null;
@@ -2588,7 +2588,7 @@ namespace BribeVio
                                             }
                                             else if (nCount1 > 1)
                                             {
-                                                destinationPath = sDownloadPath + System.IO.Path.GetFileNameWithoutExtension(sAttachmentName) + " - Copy (" + nCount1.ToString() + ") " + System.IO.Path.GetExtension(sAttachmentName);
+                                                destinationPath = sDownloadPath + System.IO.Path.GetFileNameWithoutExtension(sAttachmentName) + " - Copy (" + nCount1.ToString() + ")" + System.IO.Path.GetExtension(sAttachmentName);
                                                 fIn = new System.IO.FileStream(destinationPath, System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite);
                                             }
                                         }
@@ -3469,10 +3469,10 @@ namespace BribeVio
                                                 {
                                                     foreach (string reci in search.Recipients)
                                                     {
-                                                        // IsValidReceiver is reset for each criterion, so
-                                                        // after the loop it holds the outcome for the last
-                                                        // listed recipient.
-                                                        IsValidReceiver = false;
+                                                        // The loop stops at the first listed recipient
+                                                        // that the message has.
+                                                        if (IsValidReceiver)
+                                                            break;
                                                         if (null != iCurrEmailEntity.ToRecipients)
                                                         {
                                                             foreach (EmailAddress Address in iCurrEmailEntity.ToRecipients)//if to recepients in not null then check whether search critiria exists

@@ -91,6 +91,10 @@ namespace BribeVio.Tests
                 Assert.Equal(new[] { "Phoenix status report", "Quarterly budget draft" }, find(s => s.Senders = new[] { "bob@contoso.local" }, nAll));
                 // Recipients are looked for in To, Cc and Bcc.
                 Assert.Equal(new[] { "Re: Quarterly budget draft" }, find(s => s.Recipients = new[] { "dave@fabrikam.com" }, nAll));
+                // A message passes when it has any listed recipient, whatever their order.
+                string[] arrBoth = new[] { "Quarterly budget draft", "Re: Quarterly budget draft" };
+                Assert.Equal(arrBoth, find(s => s.Recipients = new[] { "jean-luc.picard@contoso.local", "dave@fabrikam.com" }, nAll));
+                Assert.Equal(arrBoth, find(s => s.Recipients = new[] { "dave@fabrikam.com", "jean-luc.picard@contoso.local" }, nAll));
                 // The dates are widened to whole days, both bounds included.
                 Assert.Equal(new[] { "Lunch on Friday", "Project Phoenix kickoff" },
                     find(s => { s.startDate = new DateTime(2026, 3, 18, 14, 0, 0); s.endDate = new DateTime(2026, 4, 2, 9, 0, 0); }, nAll));
@@ -113,7 +117,7 @@ namespace BribeVio.Tests
                 string sDownload = Path.Combine(org.sFolder, "download");
                 Directory.CreateDirectory(sDownload);
                 Assert.Equal(4, org.cmdLet.DownloadFileAttachmentsWithCount(new[] { sId, sId }, sDownload));
-                Assert.Equal(new[] { "report - Copy (2) .txt", "report - Copy (3) .txt", "report - Copy.txt", "report.txt" },
+                Assert.Equal(new[] { "report - Copy (2).txt", "report - Copy (3).txt", "report - Copy.txt", "report.txt" },
                     Directory.GetFiles(sDownload).Select(f => Path.GetFileName(f)).OrderBy(s => s, StringComparer.Ordinal));
             }
         }
