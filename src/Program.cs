@@ -15,6 +15,7 @@ namespace BribeVio
     {
         static CmdLet cmdLet = new CmdLet();
         static EmailEntity[] arrLastEmails = null;
+        static bool bCommandRunning = false;
 
         static int Main(string[] args)
         {
@@ -29,9 +30,12 @@ namespace BribeVio
                 Controller.mailServerunm = args[4];
                 Controller.mailServerpassword = args[5];
             }
-            // Ctrl+C cancels the running search instead of ending the program.
+            // Ctrl+C cancels the running search instead of ending the program; at the prompt it
+            // ends the program.
             Console.CancelKeyPress += delegate (object sender, ConsoleCancelEventArgs e)
             {
+                if (!bCommandRunning)
+                    return;
                 e.Cancel = true;
                 Controller.bCancelSearch = true;
             };
@@ -53,6 +57,7 @@ namespace BribeVio
                     continue;
                 try
                 {
+                    bCommandRunning = true;
                     Run(arrTokens);
                 }
                 catch (Exception e)
@@ -60,6 +65,12 @@ namespace BribeVio
                     if (e is TargetInvocationException && e.InnerException != null)
                         e = e.InnerException;
                     Console.WriteLine("error: " + e.Message);
+                }
+                finally
+                {
+                    // A cancel that the command did not honour is dropped.
+                    bCommandRunning = false;
+                    Controller.bCancelSearch = false;
                 }
             }
             cmdLet.Close();
