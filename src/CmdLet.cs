@@ -2411,7 +2411,7 @@ namespace BribeVio
                         // 0x0E07 is the MAPI message-flags property. It has to be set before the
                         // first Save, because the store accepts it only at creation. Without it, a
                         // message created from MIME is kept as an unsent draft.
-                        PidTagMessageFlags114 = new Microsoft.Exchange.WebServices.Data.ExtendedPropertyDefinition(0x0E07, MapiPropertyType.IntegerArray);
+                        PidTagMessageFlags114 = new Microsoft.Exchange.WebServices.Data.ExtendedPropertyDefinition(0x0E07, MapiPropertyType.Integer);
 
                         message.SetExtendedProperty(PidTagMessageFlags114, "1");
 

@@ -213,9 +213,16 @@ namespace Microsoft.Exchange.WebServices.Data
             return message;
         }
 
-        /// <summary>Kept on this object; the stand-in store has no MAPI properties.</summary>
+        /// <summary>
+        /// Converted to the property's type as EWS converts it (an array type takes only an array)
+        /// and kept on this object; the stand-in store has no MAPI properties.
+        /// </summary>
         public void SetExtendedProperty(ExtendedPropertyDefinition extendedPropertyDefinition, object value)
         {
+            if (extendedPropertyDefinition.MapiType == MapiPropertyType.IntegerArray && !(value is int[]))
+                throw new ArgumentException("The value of an IntegerArray property must be an array of integers.", "value");
+            if (extendedPropertyDefinition.MapiType == MapiPropertyType.Integer)
+                value = Convert.ToInt32(value, System.Globalization.CultureInfo.InvariantCulture);
             extendedProperties[extendedPropertyDefinition] = value;
         }
 

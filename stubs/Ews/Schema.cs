@@ -7,7 +7,7 @@ namespace Microsoft.Exchange.WebServices.Data
 
     public enum BodyType { Text }
 
-    public enum MapiPropertyType { IntegerArray }
+    public enum MapiPropertyType { Integer, IntegerArray }
 
     /// <summary>A token naming a property.</summary>
     public class PropertyDefinitionBase
@@ -18,7 +18,9 @@ namespace Microsoft.Exchange.WebServices.Data
     /// <summary>A MAPI property by tag, set on a message with SetExtendedProperty.</summary>
     public class ExtendedPropertyDefinition : PropertyDefinitionBase
     {
-        public ExtendedPropertyDefinition(int tag, MapiPropertyType mapiType) { }
+        public ExtendedPropertyDefinition(int tag, MapiPropertyType mapiType) { MapiType = mapiType; }
+
+        public MapiPropertyType MapiType { get; private set; }
     }
 
     /// <summary>
