@@ -2480,12 +2480,13 @@ namespace BribeVio
                 {
                     // Messages with an empty original mailbox name are ignored. The rest are
                     // grouped by the mailbox SMTP address, and duplicate addresses collapse into
-                    // one group.
+                    // one group. Mailboxes whose address was not found (deleted ones) form one
+                    // group too, keyed "".
                     if (dataRow.OriginalMailBox.Name != "")
                     {
-                        if (!hashtable.ContainsKey(dataRow.OriginalMailBox.SMTPAddress))
+                        if (!hashtable.ContainsKey(dataRow.OriginalMailBox.SMTPAddress ?? ""))
                         {
-                            hashtable.Add(dataRow.OriginalMailBox.SMTPAddress, dataRow.OriginalMailBox);
+                            hashtable.Add(dataRow.OriginalMailBox.SMTPAddress ?? "", dataRow.OriginalMailBox);
                         }
                     }
                 }
@@ -2634,7 +2635,9 @@ namespace BribeVio
                 Hashtable hashtable = new Hashtable();
                 foreach (EmailEntity dataRow in arrEmailEntity)
                 {
-                    if (dataRow.OriginalMailBox.Name != "")
+                    // A message whose original mailbox has no address (a deleted mailbox) has
+                    // nowhere to go back to and is skipped.
+                    if (dataRow.OriginalMailBox.Name != "" && dataRow.OriginalMailBox.SMTPAddress != null)
                     {
                         if (!hashtable.ContainsKey(dataRow.OriginalMailBox.SMTPAddress))
                         {

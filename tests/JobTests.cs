@@ -207,11 +207,22 @@ namespace BribeVio.Tests
         {
             using (Org org = new Org())
             {
-                EmailEntity[] arrEmails = org.FindBudgetMails();
+                SearchRecoveryDBEntity search = Org.Search(org.MountRecoveryDB("EX2010"), "Alice Smith");
+                search.subject = "budget";
+                string sFolder = org.cmdLet.SearchRecoveryDB(search);
                 string sDownload = Path.Combine(org.sFolder, "download");
                 Directory.CreateDirectory(sDownload);
-                Assert.Equal(1, org.cmdLet.DownloadFileAttachments(arrEmails, sDownload));
+                Assert.Equal(1, org.cmdLet.DownloadFileAttachments(org.cmdLet.GetEmailsFromSearchResults(sFolder), sDownload));
                 Assert.StartsWith("item,amount", File.ReadAllText(Path.Combine(sDownload, "budget.csv")));
+
+                // Alice's mailbox is gone after the search: her mails keep her name but have no
+                // address. Their attachments still download; they are not restored to her.
+                org.EditOrg("\"DisplayName\": \"Alice Smith\"", "\"DisplayName\": \"Alice Gone\"");
+                EmailEntity[] arrEmails = org.cmdLet.GetEmailsFromSearchResults(sFolder);
+                Assert.All(arrEmails, e => Assert.Null(e.OriginalMailBox.SMTPAddress));
+                Assert.Equal(1, org.cmdLet.DownloadFileAttachments(arrEmails, sDownload));
+                Assert.True(File.Exists(Path.Combine(sDownload, "budget - Copy.csv")));
+                Assert.Equal(0, org.cmdLet.RestoreEmailsToOriginal(arrEmails, "Recovered"));
             }
         }
 
