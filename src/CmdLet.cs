@@ -758,7 +758,7 @@ namespace BribeVio
             Collection<PSObject> objCollection = unfilteredData;
             Pipeline cmdPipeline = null;
             Command cmd = null;
-            RunspaceInvoke invokeCommand = new RunspaceInvoke();
+            using RunspaceInvoke invokeCommand = new RunspaceInvoke();
             try
             {
                 Runspace rubbishRunspace = GetLocalRunSpace();
@@ -819,7 +819,7 @@ namespace BribeVio
         {
             sb = null;
             Command cmd;
-            RunspaceInvoke invokeCommand = new RunspaceInvoke();
+            using RunspaceInvoke invokeCommand = new RunspaceInvoke();
             RDBEntityCollection rdbCollection = null;
             try
             {
@@ -851,7 +851,7 @@ namespace BribeVio
         {
             RDBEntityCollection rdbCollection = null;
             sb = null;
-            RunspaceInvoke invokeCommand = new RunspaceInvoke();
+            using RunspaceInvoke invokeCommand = new RunspaceInvoke();
             try
             {
                 // Only databases named "RDB_…" are touched, which is the prefix CreateRecoveryDB
@@ -933,7 +933,7 @@ namespace BribeVio
         {
             Command cmd;
             RecoveryDBEntity entity = null;
-            RunspaceInvoke invokeCommand = new RunspaceInvoke();
+            using RunspaceInvoke invokeCommand = new RunspaceInvoke();
             sb = null;
             try
             {
@@ -960,7 +960,7 @@ namespace BribeVio
 
         public string GetMountedRecoveryDB(string sMailBoxServerName)
         {
-            RunspaceInvoke invokeCommand = new RunspaceInvoke();
+            using RunspaceInvoke invokeCommand = new RunspaceInvoke();
             sb = null;
             RDBEntityCollection iRDBCollection = null;
             try
@@ -1029,7 +1029,7 @@ namespace BribeVio
         public bool CheckEWSPermissions(string sServerName)
         {
             Command command = null;
-            RunspaceInvoke invokeCommand = new RunspaceInvoke();
+            using RunspaceInvoke invokeCommand = new RunspaceInvoke();
             sb = null;
             EWSPermissionEntity temp = null;
             bool bRetVal = false;
@@ -1068,7 +1068,7 @@ namespace BribeVio
         public string GetEWSURL(string sServerName)
         {
             Command command = null;
-            RunspaceInvoke invokeCommand = new RunspaceInvoke();
+            using RunspaceInvoke invokeCommand = new RunspaceInvoke();
             sb = null;
             EWSPermissionEntity entity = null;
             string sRetVal = string.Empty;
@@ -1101,7 +1101,7 @@ namespace BribeVio
         }
         public bool CheckOrganizationManagementMembership(string sUser)
         {
-            RunspaceInvoke invokeCommand = new RunspaceInvoke();
+            using RunspaceInvoke invokeCommand = new RunspaceInvoke();
             sb = null;
             bool bRetVal = false;
             try
@@ -1134,7 +1134,7 @@ namespace BribeVio
         public bool CheckImpersonationPermissionsForUser(string sUser)
         {
             Command command = null;
-            RunspaceInvoke invokeCommand = new RunspaceInvoke();
+            using RunspaceInvoke invokeCommand = new RunspaceInvoke();
             sb = null;
             bool bRetVal = false;
             try
@@ -1168,7 +1168,7 @@ namespace BribeVio
         public bool IsExchange2010SP2(string sServerName)
         {
             Command command = null;
-            RunspaceInvoke invokeCommand = new RunspaceInvoke();
+            using RunspaceInvoke invokeCommand = new RunspaceInvoke();
             sb = null;
             ExchangeVersionEntity iExchangeVersionEntity = new ExchangeVersionEntity();
             bool bRetVal = false;
@@ -1222,7 +1222,7 @@ namespace BribeVio
         public bool IsExchange2013(string sServerName)
         {
             Command command = null;
-            RunspaceInvoke invokeCommand = new RunspaceInvoke();
+            using RunspaceInvoke invokeCommand = new RunspaceInvoke();
             sb = null;
             ExchangeVersionEntity iExchangeVersionEntity = new ExchangeVersionEntity();
             bool bRetVal = false;
@@ -1272,7 +1272,7 @@ namespace BribeVio
         public ExchangeVersionEntity GetExchangeVersion(string sServerName)
         {
             Command command = null;
-            RunspaceInvoke invokeCommand = new RunspaceInvoke();
+            using RunspaceInvoke invokeCommand = new RunspaceInvoke();
             sb = null;
             ExchangeVersionEntity iExchangeVersionEntity = new ExchangeVersionEntity();
             try
@@ -1296,7 +1296,7 @@ namespace BribeVio
         {
             Command command = null;
             sb = null;
-            RunspaceInvoke invokeCommand = new RunspaceInvoke();
+            using RunspaceInvoke invokeCommand = new RunspaceInvoke();
             EmailAddress email = null;
             try
             {
@@ -1330,7 +1330,7 @@ namespace BribeVio
                 return iEmailAddress;
             Command command = null;
             sb = null;
-            RunspaceInvoke invokeCommand = new RunspaceInvoke();
+            using RunspaceInvoke invokeCommand = new RunspaceInvoke();
             try
             {
                 command = new Command("Get-MailBox");
@@ -1354,7 +1354,7 @@ namespace BribeVio
         {
             Command command = null;
             sb = null;
-            RunspaceInvoke invokeCommand = new RunspaceInvoke();
+            using RunspaceInvoke invokeCommand = new RunspaceInvoke();
             MailBoxCollection iMailBoxCollection = null;
             string[] arrMBNames = null;
             try
@@ -1390,7 +1390,7 @@ namespace BribeVio
         {
             Command command = null;
             sb = null;
-            RunspaceInvoke invokeCommand = new RunspaceInvoke();
+            using RunspaceInvoke invokeCommand = new RunspaceInvoke();
             MailBoxCollection iMailBoxCollection = null;
 
             string[] arrMBNames = null;
@@ -1610,7 +1610,7 @@ namespace BribeVio
         {
             Command cmd = null;
             sb = null;
-            RunspaceInvoke invokeCommand = new RunspaceInvoke();
+            using RunspaceInvoke invokeCommand = new RunspaceInvoke();
             bool bRetVal = false;
             try
             {
@@ -2769,7 +2769,7 @@ namespace BribeVio
         {
             Command cmd = null;
             sb = null;
-            RunspaceInvoke invokeCommand = new RunspaceInvoke();
+            using RunspaceInvoke invokeCommand = new RunspaceInvoke();
             ImpersonationRoleGroupEntity iImpersonationRoleGroupEntity = null;
             string[] arrImpersonationRoleGroups = null;
             try
@@ -2965,7 +2965,7 @@ namespace BribeVio
         public string RestoreMailBox(string sRDBName, string sSourceMailBox, string sTargetMailbox, string sTargetFolder, string[] sIncludeFolders)
         {
             Command cmd = null;
-            RunspaceInvoke invokeCommand = new RunspaceInvoke();
+            using RunspaceInvoke invokeCommand = new RunspaceInvoke();
             string sRequestId = string.Empty;
             string sTargetName = string.Empty;
             string sSMTPAddress = null;
@@ -3030,7 +3030,7 @@ namespace BribeVio
         public MailboxRestoreRequestEntity MailboxRestoreRequestStatistics(string sRequestId)
         {
             Command cmd = null;
-            RunspaceInvoke invokeCommand = new RunspaceInvoke();
+            using RunspaceInvoke invokeCommand = new RunspaceInvoke();
             MailboxRestoreRequestEntity iMailboxRestoreRequestEntity = null;
             try
             {
@@ -3054,7 +3054,7 @@ namespace BribeVio
         public void RemoveMailboxRestoreRequest(string sRequestId)
         {
             Command cmd = null;
-            RunspaceInvoke invokeCommand = new RunspaceInvoke();
+            using RunspaceInvoke invokeCommand = new RunspaceInvoke();
             try
             {
                 cmd = new Command("Remove-MailboxRestoreRequest");
@@ -3078,7 +3078,7 @@ namespace BribeVio
         {
             Command cmd = null;
             sb = null;
-            RunspaceInvoke invokeCommand = new RunspaceInvoke();
+            using RunspaceInvoke invokeCommand = new RunspaceInvoke();
             List<string> list = null;
             int nSubFolderParts = 0;
             char[] delim = { '\\' };
@@ -3181,7 +3181,7 @@ namespace BribeVio
         public void NewMailBox(string sName, string sPassword, string sSMTPAddress, string sMailboxDBName)
         {
             Command cmd = null;
-            RunspaceInvoke invokeCommand = new RunspaceInvoke();
+            using RunspaceInvoke invokeCommand = new RunspaceInvoke();
             SecureString iSecuredPassword = null;
             iSecuredPassword = new SecureString();
             foreach (char c in sPassword.ToArray())
@@ -3215,7 +3215,7 @@ namespace BribeVio
         public string[] GetExchangeDomainNames()
         {
             Command cmd = null;
-            RunspaceInvoke invokeCommand = new RunspaceInvoke();
+            using RunspaceInvoke invokeCommand = new RunspaceInvoke();
             sb = null;
             Hashtable hDomainList = new Hashtable();
             string[] arrExchangeDomains = null;

@@ -51,6 +51,11 @@ namespace BribeVio.Tests
                 Assert.True(org.cmdLet.IsExchange2013("ex2013.contoso.local"));
                 Assert.Equal("https://ex2013.contoso.local/EWS/Exchange.asmx", org.cmdLet.GetEWSURL("EX2013"));
                 Assert.Equal(new[] { "contoso.local" }, org.cmdLet.GetExchangeDomainNames());
+                // The runspace a command makes its filter in is closed when the command returns.
+                int nOpen = Org.OpenRunspaces();
+                org.cmdLet.IsExchange2013("EX2010");
+                org.cmdLet.GetExchangeVersion("EX2010");
+                Assert.Equal(nOpen, Org.OpenRunspaces());
             }
         }
 

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Management.Automation;
+using System.Management.Automation.Runspaces;
 using System.Text.Json;
 using Xunit;
 
@@ -109,6 +111,21 @@ namespace BribeVio.Tests
             SearchRecoveryDBEntity search = Search(MountRecoveryDB("EX2010"), "Alice Smith");
             search.subject = "budget";
             return cmdLet.GetEmailsFromSearchResults(cmdLet.SearchRecoveryDB(search));
+        }
+
+        /// <summary>The runspaces of this process that are open.</summary>
+        internal static int OpenRunspaces()
+        {
+            int nOpen = 0;
+            using (PowerShell ps = PowerShell.Create())
+            {
+                foreach (PSObject runspace in ps.AddCommand("Get-Runspace").Invoke())
+                {
+                    if (((Runspace)runspace.BaseObject).RunspaceStateInfo.State == RunspaceState.Opened)
+                        nOpen++;
+                }
+            }
+            return nOpen;
         }
 
         internal void EditOrg(string sOld, string sNew)

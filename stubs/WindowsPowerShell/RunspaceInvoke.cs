@@ -1,13 +1,14 @@
-// Stand-in for Windows PowerShell 5.1's RunspaceInvoke, which PowerShell 7 no longer has: runs a
-// script in a PowerShell 7 runspace and returns its output. The runspace is opened once and stays
-// open, because a script block it makes is invoked later in other runspaces.
+// Stand-in for Windows PowerShell 5.1's RunspaceInvoke, which PowerShell 7 no longer has: runs
+// scripts in a PowerShell 7 runspace of its own and returns their output. The runspace is opened
+// at the first Invoke and stays open until Dispose, because a script block it makes is invoked
+// later in other runspaces.
 using System.Collections.ObjectModel;
 
 namespace System.Management.Automation.Runspaces
 {
-    public class RunspaceInvoke
+    public class RunspaceInvoke : IDisposable
     {
-        static Runspace runspace = null;
+        Runspace runspace = null;
 
         public Collection<PSObject> Invoke(string script)
         {
@@ -20,6 +21,12 @@ namespace System.Management.Automation.Runspaces
             {
                 return pipeline.Invoke();
             }
+        }
+
+        public void Dispose()
+        {
+            if (runspace != null)
+                runspace.Dispose();
         }
     }
 }
