@@ -613,9 +613,9 @@ namespace BribeVio
                         iEntity = iMailBoxCollection;
                         break;
                     case (CmdLetName.GetMailBoxFolders):
-                        string[] arrayFolders = null;
+                        string[] arrayFolders = new string[0];
                         string folder = string.Empty;
-                        FolderNamesEntity folders = null;
+                        FolderNamesEntity folders = new FolderNamesEntity();
                         j = 0;
                         if (objCollection != null && objCollection.Count > 0)
                         {
@@ -2380,7 +2380,8 @@ namespace BribeVio
                     fs.Close();
                     iCountItem++;
                 }
-                fs.Close();
+                if (fs != null)
+                    fs.Close();
 
 
                 // For each target mailbox, impersonation is switched first so that folder lookup
@@ -2421,8 +2422,8 @@ namespace BribeVio
                     Microsoft.Exchange.WebServices.Data.Mailbox currMailbox = sTargetMailbox[j].SMTPAddress;
                     iCurrFolderEntity = getTargetFolder(currMailbox, nTopFolderId, sTargetFolderName);
 
-                    // A message that fails to save is skipped silently, so one bad item does not
-                    // stop the rest.
+                    // A message that fails to save is skipped and not counted, so one bad item
+                    // does not stop the rest.
                     foreach (EmailMessage msg in arrMessages)
                     {
                         try
@@ -2431,6 +2432,7 @@ namespace BribeVio
                         }
                         catch
                         {
+                            nCount--;
                         }
                     }
                 }
@@ -2458,8 +2460,7 @@ namespace BribeVio
                 service.ImpersonatedUserId = targetMailbox;
             }
 
-            // After the loop this equals the number of exported items that were prepared for the
-            // last target, not the count of successful saves.
+            // After the loop this equals the number of messages saved for the last target.
             return nCount;
 
         }
@@ -2600,8 +2601,14 @@ namespace BribeVio
                             // reference attachments are never counted.
                             if (fIn != null)
                             {
-                                fileAttachment.Load(fIn);
-                                fIn.Close();
+                                try
+                                {
+                                    fileAttachment.Load(fIn);
+                                }
+                                finally
+                                {
+                                    fIn.Close();
+                                }
                                 fIn.Dispose();
                                 nCount++;
                             }
@@ -3291,11 +3298,14 @@ namespace BribeVio
                 sRestoreRequestId = RestoreMailBox(search.recoveryDBName, search.recoveryMailboxName, sTargetFolder, sFolderName + "/Recovery - " + sMailbox, null);
                 // Polls every 10 seconds. The request is treated as done only when it reports 100
                 // percent and the status "Completed", and it is then removed. A request that
-                // stalls or fails keeps looping until the user cancels.
+                // fails, or of which no statistics come back, ends the search with an error; one
+                // that stalls keeps looping until the user cancels.
                 do
                 {
                     System.Threading.Thread.Sleep(10000);
                     iMailboxRestoreRequest = MailboxRestoreRequestStatistics(sRestoreRequestId);
+                    if (iMailboxRestoreRequest == null || iMailboxRestoreRequest.sStatus == "Failed")
+                        throw new Exception("The mailbox restore request " + sRestoreRequestId + " failed.");
                     if (Convert.ToInt32(iMailboxRestoreRequest.sPercentComplete) == 100 && iMailboxRestoreRequest.sStatus == "Completed")
                     {
                         RemoveMailboxRestoreRequest(sRestoreRequestId);
