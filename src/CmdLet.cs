@@ -3297,16 +3297,16 @@ namespace BribeVio
                 // and IsMailboxAlreadyRestored look for this exact layout.
                 sRestoreRequestId = RestoreMailBox(search.recoveryDBName, search.recoveryMailboxName, sTargetFolder, sFolderName + "/Recovery - " + sMailbox, null);
                 // Polls every 10 seconds. The request is treated as done only when it reports 100
-                // percent and the status "Completed", and it is then removed. A request that
-                // fails, or of which no statistics come back, ends the search with an error; one
-                // that stalls keeps looping until the user cancels.
+                // percent and the status "Completed" or "CompletedWithWarning", and it is then
+                // removed. A request that fails, or of which no statistics come back, ends the
+                // search with an error; one that stalls keeps looping until the user cancels.
                 do
                 {
                     System.Threading.Thread.Sleep(10000);
                     iMailboxRestoreRequest = MailboxRestoreRequestStatistics(sRestoreRequestId);
                     if (iMailboxRestoreRequest == null || iMailboxRestoreRequest.sStatus == "Failed")
                         throw new Exception("The mailbox restore request " + sRestoreRequestId + " failed.");
-                    if (Convert.ToInt32(iMailboxRestoreRequest.sPercentComplete) == 100 && iMailboxRestoreRequest.sStatus == "Completed")
+                    if (Convert.ToInt32(iMailboxRestoreRequest.sPercentComplete) == 100 && (iMailboxRestoreRequest.sStatus == "Completed" || iMailboxRestoreRequest.sStatus == "CompletedWithWarning"))
                     {
                         RemoveMailboxRestoreRequest(sRestoreRequestId);
                         bResult = true;
