@@ -220,8 +220,9 @@ namespace BribeVio.Tests
                 Assert.Equal(1, org.cmdLet.DownloadFileAttachments(org.cmdLet.GetEmailsFromSearchResults(sFolder), sDownload));
                 Assert.StartsWith("item,amount", File.ReadAllText(Path.Combine(sDownload, "budget.csv")));
 
-                // Alice's mailbox is gone after the search: her mails keep her name but have no
-                // address. Their attachments still download; they are not restored to her.
+                // Alice's mailbox is no longer found after the search (here it is renamed): her
+                // mails keep her name but have no address. Their attachments still download; they
+                // are not restored to her.
                 org.EditOrg("\"DisplayName\": \"Alice Smith\"", "\"DisplayName\": \"Alice Gone\"");
                 EmailEntity[] arrEmails = org.cmdLet.GetEmailsFromSearchResults(sFolder);
                 Assert.All(arrEmails, e => Assert.Null(e.OriginalMailBox.SMTPAddress));
