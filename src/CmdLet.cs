@@ -761,10 +761,10 @@ namespace BribeVio
             using RunspaceInvoke invokeCommand = new RunspaceInvoke();
             try
             {
-                Runspace rubbishRunspace = GetLocalRunSpace();
-                if (rubbishRunspace != null)
+                Runspace runspace = GetLocalRunSpace();
+                if (runspace != null)
                 {
-                    cmdPipeline = rubbishRunspace.CreatePipeline();
+                    cmdPipeline = runspace.CreatePipeline();
                     cmd = new Command("Where-Object");
                     cmd.Parameters.Add("FilterScript", sb);
                     cmdPipeline.Commands.Add(cmd);
@@ -1031,7 +1031,7 @@ namespace BribeVio
             Command command = null;
             using RunspaceInvoke invokeCommand = new RunspaceInvoke();
             sb = null;
-            EWSPermissionEntity temp = null;
+            EWSPermissionEntity entity = null;
             bool bRetVal = false;
             char[] s = { '.' };
             try
@@ -1046,9 +1046,9 @@ namespace BribeVio
                 cmdlet = new EMSCmdLet();
                 cmdlet.SetCommand(command);
                 cmdlet.CmdletName = CmdLetName.CheckEWSPermission;
-                temp = (EWSPermissionEntity)ExecuteCmdlet();
+                entity = (EWSPermissionEntity)ExecuteCmdlet();
 
-                if (temp != null)
+                if (entity != null)
                 {
                     bRetVal = true;
                 }
@@ -1753,7 +1753,7 @@ namespace BribeVio
             }
         }
 
-        string GetSearchEMailOrginalFullPath(Microsoft.Exchange.WebServices.Data.Folder folder, string sRootFolderName)
+        string GetSearchEmailOriginalFullPath(Microsoft.Exchange.WebServices.Data.Folder folder, string sRootFolderName)
         {
             // Builds a tab-separated path from the restored folder up to, but not including, the
             // mailbox-level folder under sRootFolderName. For example, Root/Recovery - X/Inbox/Sub
@@ -1800,18 +1800,18 @@ namespace BribeVio
                 if (service == null)
                     Initialize(serverName, username, password);
                 FindFoldersResults findFolderResults = service.FindFolders(WellKnownFolderName.MsgFolderRoot, new FolderView(Int32.MaxValue));
-                ItemView Cola = new ItemView(Int32.MaxValue);
+                ItemView detailResultsView = new ItemView(Int32.MaxValue);
                 // The first pass fetches IDs only, which keeps the counting pass cheap. Full
                 // properties are loaded per message in the second pass.
                 valueResultsView.PropertySet = new PropertySet(BasePropertySet.IdOnly);
 
-                Cola.PropertySet = new PropertySet(BasePropertySet.IdOnly, ItemSchema.Subject, EmailMessageSchema.ToRecipients, ItemSchema.ParentFolderId,
+                detailResultsView.PropertySet = new PropertySet(BasePropertySet.IdOnly, ItemSchema.Subject, EmailMessageSchema.ToRecipients, ItemSchema.ParentFolderId,
                                          ItemSchema.HasAttachments, EmailMessageSchema.Sender, ItemSchema.Importance, ItemSchema.Body, EmailMessageSchema.BccRecipients,
                                          EmailMessageSchema.CcRecipients, ItemSchema.Culture, ItemSchema.LastModifiedName, ItemSchema.LastModifiedTime, ItemSchema.DateTimeCreated,
                                          ItemSchema.DateTimeReceived, ItemSchema.DateTimeSent, EmailMessageSchema.From, EmailMessageSchema.ReceivedBy, ItemSchema.Id);
                 // The body is requested as plain text so that it can be shown, and searched in the
                 // restored-mailbox variant, without HTML.
-                Cola.PropertySet.RequestedBodyType = BodyType.Text;
+                detailResultsView.PropertySet.RequestedBodyType = BodyType.Text;
 
                 FolderId parentFolderId = null;
                 // Only the top level under the message folder root is searched for the results
@@ -1864,7 +1864,7 @@ namespace BribeVio
                             if (item is EmailMessage)
                             {
                                 EmailMessage iCurrEmailMessage = (EmailMessage)item;
-                                iCurrEmailMessage.Load(Cola.PropertySet);
+                                iCurrEmailMessage.Load(detailResultsView.PropertySet);
                                 if (Controller.bCancelSearch)
                                 {
                                     Controller.bCancelSearch = false;
@@ -1886,7 +1886,7 @@ namespace BribeVio
                                     }
                                     if (null != folder.DisplayName)
                                     { 
-                                        iCurrEmailEntity.ParentFolderName = GetSearchEMailOrginalFullPath(folder, sFolderName);
+                                        iCurrEmailEntity.ParentFolderName = GetSearchEmailOriginalFullPath(folder, sFolderName);
                                         mailBoxEntity = GetOriginalMailbox(folder, sFolderName, mailBoxEntity);
                                         iCurrEmailEntity.OriginalMailBox = mailBoxEntity;
                                         // When the mailbox cannot be worked out from the folder
@@ -1962,7 +1962,7 @@ namespace BribeVio
 
         }
 
-        public EmailEntity[] GetEmailsFromSearchResults(string sFolderName, int sAttachmentStatus)
+        public EmailEntity[] GetEmailsFromSearchResults(string sFolderName, int iAttachmentStatus)
         {
             EmailEntity[] iEmailEntity = null;
             EmailEntity iCurrEmailEntity = null;
@@ -1974,14 +1974,14 @@ namespace BribeVio
                 if (service == null)
                     Initialize(serverName, username, password);
                 FindFoldersResults findFolderResults = service.FindFolders(WellKnownFolderName.MsgFolderRoot, new FolderView(Int32.MaxValue));
-                ItemView Cola = new ItemView(Int32.MaxValue);
+                ItemView detailResultsView = new ItemView(Int32.MaxValue);
                 valueResultsView.PropertySet = new PropertySet(BasePropertySet.IdOnly);
 
-                Cola.PropertySet = new PropertySet(BasePropertySet.IdOnly, ItemSchema.Subject, EmailMessageSchema.ToRecipients, ItemSchema.ParentFolderId,
+                detailResultsView.PropertySet = new PropertySet(BasePropertySet.IdOnly, ItemSchema.Subject, EmailMessageSchema.ToRecipients, ItemSchema.ParentFolderId,
                                          ItemSchema.HasAttachments, EmailMessageSchema.Sender, ItemSchema.Importance, ItemSchema.Body, EmailMessageSchema.BccRecipients,
                                          EmailMessageSchema.CcRecipients, ItemSchema.Culture, ItemSchema.LastModifiedName, ItemSchema.LastModifiedTime, ItemSchema.DateTimeCreated,
                                          ItemSchema.DateTimeReceived, ItemSchema.DateTimeSent, EmailMessageSchema.From, EmailMessageSchema.ReceivedBy, ItemSchema.Id);
-                Cola.PropertySet.RequestedBodyType = BodyType.Text;
+                detailResultsView.PropertySet.RequestedBodyType = BodyType.Text;
 
                 FolderId parentFolderId = null;
                 foreach (Folder folder in findFolderResults)
@@ -2013,17 +2013,17 @@ namespace BribeVio
                                 // filling pass below. If the two disagree, the array size and the
                                 // number of entries stop matching. withAndwithout counts without
                                 // loading anything.
-                                switch (sAttachmentStatus)
+                                switch (iAttachmentStatus)
                                 {
                                     case (int)AttachmentStatus.with:
-                                        ((EmailMessage)item).Load(Cola.PropertySet);
+                                        ((EmailMessage)item).Load(detailResultsView.PropertySet);
                                         if ((EmailMessage)item != null && ((EmailMessage)item).HasAttachments == true)
                                         {
                                             nCountRows++;
                                         }
                                         break;
                                     case (int)AttachmentStatus.without:
-                                        ((EmailMessage)item).Load(Cola.PropertySet);
+                                        ((EmailMessage)item).Load(detailResultsView.PropertySet);
                                         if ((EmailMessage)item != null && ((EmailMessage)item).HasAttachments == false)
                                         {
                                             nCountRows++;
@@ -2051,13 +2051,13 @@ namespace BribeVio
                             if (item is EmailMessage)
                             {
                                 EmailMessage iCurrEmailMessage = (EmailMessage)item;
-                                iCurrEmailMessage.Load(Cola.PropertySet);
+                                iCurrEmailMessage.Load(detailResultsView.PropertySet);
                                 if (Controller.bCancelSearch)
                                 {
                                     Controller.bCancelSearch = false;
                                     throw new Exception("user cancelled the search operation.");
                                 }
-                                switch (sAttachmentStatus)
+                                switch (iAttachmentStatus)
                                 {
                                     case (int)AttachmentStatus.with:
                                         if (((EmailMessage)item).HasAttachments == true)
@@ -2159,7 +2159,7 @@ namespace BribeVio
                                 catch (NullReferenceException exc)
                                 {
                                     SeldaraTrace.Trace("GetEmailsFromSearchResults(string, int)", exc);
-                                    SeldaraTrace.Trace("GetEmailsFromSearchResults: sFolderName=", sFolderName, ",sAttachmentStatus=", sAttachmentStatus);
+                                    SeldaraTrace.Trace("GetEmailsFromSearchResults: sFolderName=", sFolderName, ",iAttachmentStatus=", iAttachmentStatus);
                                     throw exc;
                                 }
                                 nCountRows++;
@@ -2172,7 +2172,7 @@ namespace BribeVio
             catch (Exception e)
             {
                 SeldaraTrace.Trace("GetEmailsFromSearchResults(string, int)", e);
-                SeldaraTrace.Trace("GetEmailsFromSearchResults: sFolderName=", sFolderName, ",sAttachmentStatus=", sAttachmentStatus);
+                SeldaraTrace.Trace("GetEmailsFromSearchResults: sFolderName=", sFolderName, ",iAttachmentStatus=", iAttachmentStatus);
                 throw e;
             }
             return iEmailEntity;
@@ -2184,7 +2184,7 @@ namespace BribeVio
             Folder tempFolder = null;
             Folder previousFolder = null;
             MailBoxEntity mailboxEntity = new MailBoxEntity();
-            string s = "";
+            string sMailboxName = "";
             char[] delimiterChars = { '-' };
             String[] folderNameArray = null;
             try
@@ -2213,37 +2213,37 @@ namespace BribeVio
                 {
                     // On Exchange 2010 SP2 or earlier the last dash-separated part is a suffix and
                     // is dropped; later versions keep every part. For example, "Recovery - Sales
-                    // Team - 01" gives "Sales Team" with nSkipLast2 = 1, and "Sales Team - 01"
-                    // with nSkipLast2 = 0.
-                    int nSkipLast2 = 0;
+                    // Team - 01" gives "Sales Team" with nSkipLast = 1, and "Sales Team - 01"
+                    // with nSkipLast = 0.
+                    int nSkipLast = 0;
                     if (service.RequestedServerVersion > ExchangeVersion.Exchange2010_SP2)
-                        nSkipLast2 = 0;
+                        nSkipLast = 0;
                     else
-                        nSkipLast2 = 1;
+                        nSkipLast = 1;
 
-                    for (int i = 1; i < (folderNameArray.Length - nSkipLast2); i++)
+                    for (int i = 1; i < (folderNameArray.Length - nSkipLast); i++)
                     {
-                        s += folderNameArray[i];
-                        if (i < folderNameArray.Length - 1 - nSkipLast2)
-                            s += "-";
+                        sMailboxName += folderNameArray[i];
+                        if (i < folderNameArray.Length - 1 - nSkipLast)
+                            sMailboxName += "-";
                     }
-                    s = s.Trim();
-                    SeldaraTrace.Trace("GetOriginalMailbox: Version:", service.RequestedServerVersion, ", DisplayName: ", previousFolder.DisplayName, ", extracted mailbox: ", s);
+                    sMailboxName = sMailboxName.Trim();
+                    SeldaraTrace.Trace("GetOriginalMailbox: Version:", service.RequestedServerVersion, ", DisplayName: ", previousFolder.DisplayName, ", extracted mailbox: ", sMailboxName);
                     // If this is the same mailbox as the previous message, its SMTP address is
                     // reused, which avoids one Get-Mailbox call per message.
-                    if (lastMailbox.Name != null && lastMailbox.SMTPAddress != null && lastMailbox.Name.Equals(s, StringComparison.OrdinalIgnoreCase))
+                    if (lastMailbox.Name != null && lastMailbox.SMTPAddress != null && lastMailbox.Name.Equals(sMailboxName, StringComparison.OrdinalIgnoreCase))
                     {
                         mailboxEntity.SMTPAddress = lastMailbox.SMTPAddress;
                     }
                     else
                     {
-                        EmailAddress iEmailAddress = GetSMTPAddress(s);
+                        EmailAddress iEmailAddress = GetSMTPAddress(sMailboxName);
                         if (iEmailAddress != null)
                         {
                             mailboxEntity.SMTPAddress = iEmailAddress.Address;
                         }
                     }
-                    mailboxEntity.Name = s;
+                    mailboxEntity.Name = sMailboxName;
                 }
             }
             catch (Exception e)
@@ -2259,7 +2259,7 @@ namespace BribeVio
         {
             Folder targetfolder = null;
             char[] delimiterChars = { '\t' };
-            // The path is tab-separated, as produced by GetSearchEMailOrginalFullPath.
+            // The path is tab-separated, as produced by GetSearchEmailOriginalFullPath.
             String[] nameArray = sTargetFolderName.Split(delimiterChars);
             Int32 i = 0;
             // A positive nTopFolderId is taken as a WellKnownFolderName value. The first path
@@ -2316,7 +2316,7 @@ namespace BribeVio
             EmailMessage message = null;
             EmailMessage[] arrMessages = null;
 
-            ExtendedPropertyDefinition PidTagMessageFlags114 = null;
+            ExtendedPropertyDefinition PidTagMessageFlags = null;
             try
             {
                 if (service == null)
@@ -2412,9 +2412,9 @@ namespace BribeVio
                         // 0x0E07 is the MAPI message-flags property. It has to be set before the
                         // first Save, because the store accepts it only at creation. Without it, a
                         // message created from MIME is kept as an unsent draft.
-                        PidTagMessageFlags114 = new Microsoft.Exchange.WebServices.Data.ExtendedPropertyDefinition(0x0E07, MapiPropertyType.Integer);
+                        PidTagMessageFlags = new Microsoft.Exchange.WebServices.Data.ExtendedPropertyDefinition(0x0E07, MapiPropertyType.Integer);
 
-                        message.SetExtendedProperty(PidTagMessageFlags114, "1");
+                        message.SetExtendedProperty(PidTagMessageFlags, "1");
 
                         arrMessages[nCount] = message;
                     }
@@ -2560,7 +2560,7 @@ namespace BribeVio
                                 // prefix and extension are counted. For example, with "a.txt"
                                 // present: 1 match gives "a - Copy.txt", and 3 matches give "a -
                                 // Copy (3).txt".
-                                Int32 nCount1 = 0;
+                                Int32 nCountSameName = 0;
                                 string[] files = Directory.GetFiles(sDownloadPath);
                                 string[] fileNames = null;
                                 if (files.Length > 0)
@@ -2577,20 +2577,20 @@ namespace BribeVio
                                         {
                                             if (currfileName.StartsWith(System.IO.Path.GetFileNameWithoutExtension(sAttachmentName)) && System.IO.Path.GetExtension(fileNames[nIndexFile]) == System.IO.Path.GetExtension(sAttachmentName))
                                             {
-                                                nCount1++;
+                                                nCountSameName++;
                                             }
                                             nIndexFile++;
                                         }
-                                        if (nCount1 > 0)
+                                        if (nCountSameName > 0)
                                         {
-                                            if (nCount1 == 1)
+                                            if (nCountSameName == 1)
                                             {
                                                 destinationPath = sDownloadPath + System.IO.Path.GetFileNameWithoutExtension(sAttachmentName) + " - Copy" + System.IO.Path.GetExtension(sAttachmentName);
                                                 fIn = new System.IO.FileStream(destinationPath, System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite);
                                             }
-                                            else if (nCount1 > 1)
+                                            else if (nCountSameName > 1)
                                             {
-                                                destinationPath = sDownloadPath + System.IO.Path.GetFileNameWithoutExtension(sAttachmentName) + " - Copy (" + nCount1.ToString() + ")" + System.IO.Path.GetExtension(sAttachmentName);
+                                                destinationPath = sDownloadPath + System.IO.Path.GetFileNameWithoutExtension(sAttachmentName) + " - Copy (" + nCountSameName.ToString() + ")" + System.IO.Path.GetExtension(sAttachmentName);
                                                 fIn = new System.IO.FileStream(destinationPath, System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite);
                                             }
                                         }
@@ -3380,32 +3380,32 @@ namespace BribeVio
             EmailEntity[] iEmailEntity = null;
             EmailEntity iCurrEmailEntity = null;
             long nCountRows = 0;
-            long iTotalSize = 0;
+            long nIndex = 0;
             ItemView valueResultsView = new ItemView(Int32.MaxValue);
             MailBoxEntity mailBoxEntity = new MailBoxEntity();
             DateTime start;
             DateTime end;
             Boolean IsValidSender = false;
             Boolean IsValidReceiver = false;
-            Boolean IsValidStarttDate = false;
+            Boolean IsValidDate = false;
             Boolean IsValidSubject = false;
             Boolean IsValidBody = false;
             string[] arrFolderDetails = null;
-            string s = "";
+            string sMailboxName = "";
             List<EmailEntity> lstEmail = new List<EmailEntity>();
             try
             {
                 if (service == null)
                     Initialize(serverName, username, password);
                 FindFoldersResults findFolderResults = service.FindFolders(WellKnownFolderName.MsgFolderRoot, new FolderView(Int32.MaxValue));
-                ItemView Cola = new ItemView(Int32.MaxValue);
+                ItemView detailResultsView = new ItemView(Int32.MaxValue);
                 valueResultsView.PropertySet = new PropertySet(BasePropertySet.IdOnly);
 
-                Cola.PropertySet = new PropertySet(BasePropertySet.IdOnly, ItemSchema.Subject, EmailMessageSchema.ToRecipients, ItemSchema.ParentFolderId,
+                detailResultsView.PropertySet = new PropertySet(BasePropertySet.IdOnly, ItemSchema.Subject, EmailMessageSchema.ToRecipients, ItemSchema.ParentFolderId,
                                          ItemSchema.HasAttachments, EmailMessageSchema.Sender, ItemSchema.Importance, ItemSchema.Body, EmailMessageSchema.BccRecipients,
                                          EmailMessageSchema.CcRecipients, ItemSchema.Culture, ItemSchema.LastModifiedName, ItemSchema.LastModifiedTime, ItemSchema.DateTimeCreated,
                                          ItemSchema.DateTimeReceived, ItemSchema.DateTimeSent, EmailMessageSchema.From, EmailMessageSchema.ReceivedBy, ItemSchema.Id);
-                Cola.PropertySet.RequestedBodyType = BodyType.Text;
+                detailResultsView.PropertySet.RequestedBodyType = BodyType.Text;
 
                 FolderId parentFolderId = null;
                 foreach (Folder folder in findFolderResults)
@@ -3437,26 +3437,26 @@ namespace BribeVio
                         // <mailbox>", trimmed. For example, "Recovery - Sales" gives "Sales".
                         // Folders without a dash are skipped.
                         arrFolderDetails = folder.DisplayName.Split(new char[] { '-' });
-                        s = "";
+                        sMailboxName = "";
                         if (arrFolderDetails != null && arrFolderDetails.Length > 1)
                         {
-                            s = string.Join("-", arrFolderDetails, 1, arrFolderDetails.Length - 1).Trim();
+                            sMailboxName = string.Join("-", arrFolderDetails, 1, arrFolderDetails.Length - 1).Trim();
                         }
-                        if (s == "")
+                        if (sMailboxName == "")
                             continue;
                         // Only mailbox folders named among the requested source mailboxes are
                         // read. The comparison is exact and case-sensitive.
-                        if (search.arrSourceMailboxesEntity.arrMailBoxes.Contains(s))
+                        if (search.arrSourceMailboxesEntity.arrMailBoxes.Contains(sMailboxName))
                         {
-                            FindFoldersResults findFolderResults2 = service.FindFolders(folder.Id, new FolderView(Int32.MaxValue) { Traversal = FolderTraversal.Deep });
-                            foreach (Folder folder2 in findFolderResults2)//this is the actual sub folder from mailbox
+                            FindFoldersResults subFolderResults = service.FindFolders(folder.Id, new FolderView(Int32.MaxValue) { Traversal = FolderTraversal.Deep });
+                            foreach (Folder subFolder in subFolderResults)//this is the actual sub folder from mailbox
                             {
-                                FindItemsResults<Item> findResults = service.FindItems(folder2.Id, valueResultsView);
+                                FindItemsResults<Item> findResults = service.FindItems(subFolder.Id, valueResultsView);
                                 foreach (Item item in findResults.Items)
                                 {
                                     IsValidSender = false;
                                     IsValidReceiver = false;
-                                    IsValidStarttDate = false;
+                                    IsValidDate = false;
                                     IsValidSubject = false;
                                     IsValidBody = false;
                                     if (item is EmailMessage)
@@ -3464,7 +3464,7 @@ namespace BribeVio
                                         EmailMessage iCurrEmailMessage = (EmailMessage)item;
                                         if (null != iCurrEmailMessage)
                                         {
-                                            iCurrEmailMessage.Load(Cola.PropertySet);
+                                            iCurrEmailMessage.Load(detailResultsView.PropertySet);
                                             if (Controller.bCancelSearch)
                                             {
                                                 Controller.bCancelSearch = false;
@@ -3585,10 +3585,10 @@ namespace BribeVio
 
                                                     if (IsValidSender == true)
                                                     {
-                                                        if (null != folder2.DisplayName)
+                                                        if (null != subFolder.DisplayName)
                                                         { 
-                                                            iCurrEmailEntity.ParentFolderName = folder2.DisplayName;
-                                                            mailBoxEntity = GetOriginalMailbox(folder2, sFolderName, mailBoxEntity);
+                                                            iCurrEmailEntity.ParentFolderName = subFolder.DisplayName;
+                                                            mailBoxEntity = GetOriginalMailbox(subFolder, sFolderName, mailBoxEntity);
                                                             iCurrEmailEntity.OriginalMailBox = mailBoxEntity;
                                                             if (mailBoxEntity.Name == "" && null != iCurrEmailEntity.FromAddress && null != iCurrEmailEntity.FromName)
                                                             {
@@ -3616,10 +3616,10 @@ namespace BribeVio
 
                                                         if (iCurrEmailMessage.DateTimeReceived >= start && iCurrEmailMessage.DateTimeReceived <= end)
                                                         {
-                                                            IsValidStarttDate = true;
+                                                            IsValidDate = true;
                                                         }
 
-                                                        if (IsValidStarttDate == true)
+                                                        if (IsValidDate == true)
                                                         {
                                                             iCurrEmailEntity.DateTimeSent = iCurrEmailMessage.DateTimeSent;
                                                             iCurrEmailEntity.HasAttachments = iCurrEmailMessage.HasAttachments;
@@ -3783,13 +3783,13 @@ namespace BribeVio
             if (lstEmail != null && lstEmail.Count > 0)
             {
                 iEmailEntity = new EmailEntity[lstEmail.Count];
-                iTotalSize = 0;
+                nIndex = 0;
                 foreach (EmailEntity email in lstEmail)
                 {
                     if (email != null)
                     {
-                        iEmailEntity[iTotalSize] = email;
-                        iTotalSize++;
+                        iEmailEntity[nIndex] = email;
+                        nIndex++;
                     }
                 }
             }
