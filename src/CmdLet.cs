@@ -271,7 +271,7 @@ namespace BribeVio
                                 }
                             }
                         }
-                        iEntity = (IEntity)iEWSPermissionEntity;
+                        iEntity = iEWSPermissionEntity;
                         break;
                     case (CmdLetName.CheckDiscoveryManagementPermissions):
                         DiscoveryPermissionEntity iDiscoveryPermissionEntity = null;
@@ -286,7 +286,7 @@ namespace BribeVio
                                 }
                             }
                         }
-                        iEntity = (IEntity)iDiscoveryPermissionEntity;
+                        iEntity = iDiscoveryPermissionEntity;
                         break;
                     case (CmdLetName.CheckOrganizationManagementPermissions):
                         OrganizationPermissionEntity iOrganizationPermissionEntity = null;
@@ -302,7 +302,7 @@ namespace BribeVio
                             }
 
                         }
-                        iEntity = (IEntity)iOrganizationPermissionEntity;
+                        iEntity = iOrganizationPermissionEntity;
                         break;
                     case (CmdLetName.CreateRecoveryDB):
                         iRecoveryDBEntity = null;
@@ -334,7 +334,7 @@ namespace BribeVio
                                 }
                             }
                         }
-                        iEntity = (IEntity)iImpersonationPermissionEntity;
+                        iEntity = iImpersonationPermissionEntity;
                         break;
                     case (CmdLetName.CheckExchangeVersion):
                         ExchangeVersionEntity iExchangeVersionEntity = null;
@@ -349,7 +349,7 @@ namespace BribeVio
                                 }
                             }
                         }
-                        iEntity = (IEntity)iExchangeVersionEntity;
+                        iEntity = iExchangeVersionEntity;
                         break;
                     case (CmdLetName.IsExistingRecoveryDB):
                         if (objCollection != null && objCollection.Count > 0)
@@ -400,7 +400,7 @@ namespace BribeVio
                                 }
                             }
                         }
-                        iEntity = (IEntity)iEmailAddress;
+                        iEntity = iEmailAddress;
                         break;
 
                     case (CmdLetName.GetMailBoxes):
@@ -1588,7 +1588,7 @@ namespace BribeVio
                 cmdlet = new EMSCmdLet();
                 cmdlet.SetCommand(cmd);
                 cmdlet.CmdletName = CmdLetName.MailboxRepairRequestDetect;
-                if (((NewMailboxRepairRequestDetectEntity)ExecuteCmdlet()) != null)
+                if (ExecuteCmdlet() != null)
                 {
                     bRetVal = true;
                 }
@@ -1624,7 +1624,7 @@ namespace BribeVio
                 sb = (ScriptBlock)invokeCommand.Invoke("{($_.EventID -contains '" + EscapeScriptLiteral(eventID) + "') -and ($_.Message -match '" +
                     EscapeScriptLiteral(Controller.requestID) + "')}")[0].BaseObject;
                 cmdlet.CmdletName = CmdLetName.GetEventLog;
-                if (((GetEventLogEntity)ExecuteCmdlet()) != null)
+                if (ExecuteCmdlet() != null)
                 {
                     bRetVal = true;
                 }
@@ -1652,7 +1652,7 @@ namespace BribeVio
                 cmdlet = new EMSCmdLet();
                 cmdlet.SetCommand(cmd);
                 cmdlet.CmdletName = CmdLetName.MailboxRepairRequest;
-                if (((NewMailboxRepairRequestEntity)ExecuteCmdlet()) != null)
+                if (ExecuteCmdlet() != null)
                 {
                     bRetVal = true;
                 }
@@ -2016,15 +2016,15 @@ namespace BribeVio
                                 switch (iAttachmentStatus)
                                 {
                                     case (int)AttachmentStatus.with:
-                                        ((EmailMessage)item).Load(detailResultsView.PropertySet);
-                                        if ((EmailMessage)item != null && ((EmailMessage)item).HasAttachments == true)
+                                        item.Load(detailResultsView.PropertySet);
+                                        if (item != null && item.HasAttachments == true)
                                         {
                                             nCountRows++;
                                         }
                                         break;
                                     case (int)AttachmentStatus.without:
-                                        ((EmailMessage)item).Load(detailResultsView.PropertySet);
-                                        if ((EmailMessage)item != null && ((EmailMessage)item).HasAttachments == false)
+                                        item.Load(detailResultsView.PropertySet);
+                                        if (item != null && item.HasAttachments == false)
                                         {
                                             nCountRows++;
                                         }
@@ -2060,7 +2060,7 @@ namespace BribeVio
                                 switch (iAttachmentStatus)
                                 {
                                     case (int)AttachmentStatus.with:
-                                        if (((EmailMessage)item).HasAttachments == true)
+                                        if (item.HasAttachments == true)
                                         {
                                             iCurrEmailEntity = new EmailEntity();
                                         }
@@ -2070,7 +2070,7 @@ namespace BribeVio
                                         }
                                         break;
                                     case (int)AttachmentStatus.without:
-                                        if (((EmailMessage)item).HasAttachments == false)
+                                        if (item.HasAttachments == false)
                                         {
                                             iCurrEmailEntity = new EmailEntity();
                                         }
