@@ -621,7 +621,6 @@ namespace BribeVio
                         {
                             if (objCollection[0] != null)
                             {
-                                folders = new FolderNamesEntity();
                                 arrayFolders = new string[objCollection.Count];
                                 foreach (PSObject psoObject in objCollection)
                                 {
@@ -640,7 +639,6 @@ namespace BribeVio
                                 }
                             }
                         }
-                        folders.sArrFolders = new string[j];
                         folders.sArrFolders = arrayFolders;
                         iEntity = folders;
                         break;
@@ -758,7 +756,6 @@ namespace BribeVio
             Collection<PSObject> objCollection = unfilteredData;
             Pipeline cmdPipeline = null;
             Command cmd = null;
-            using RunspaceInvoke invokeCommand = new RunspaceInvoke();
             try
             {
                 Runspace runspace = GetLocalRunSpace();
@@ -851,7 +848,6 @@ namespace BribeVio
         {
             RDBEntityCollection rdbCollection = null;
             sb = null;
-            using RunspaceInvoke invokeCommand = new RunspaceInvoke();
             try
             {
                 // Only databases named "RDB_…" are touched, which is the prefix CreateRecoveryDB
@@ -960,7 +956,6 @@ namespace BribeVio
 
         public string GetMountedRecoveryDB(string sMailBoxServerName)
         {
-            using RunspaceInvoke invokeCommand = new RunspaceInvoke();
             sb = null;
             RDBEntityCollection iRDBCollection = null;
             try
@@ -1029,7 +1024,6 @@ namespace BribeVio
         public bool CheckEWSPermissions(string sServerName)
         {
             Command command = null;
-            using RunspaceInvoke invokeCommand = new RunspaceInvoke();
             sb = null;
             EWSPermissionEntity entity = null;
             bool bRetVal = false;
@@ -1068,7 +1062,6 @@ namespace BribeVio
         public string GetEWSURL(string sServerName)
         {
             Command command = null;
-            using RunspaceInvoke invokeCommand = new RunspaceInvoke();
             sb = null;
             EWSPermissionEntity entity = null;
             string sRetVal = string.Empty;
@@ -1101,7 +1094,6 @@ namespace BribeVio
         }
         public bool CheckOrganizationManagementMembership(string sUser)
         {
-            using RunspaceInvoke invokeCommand = new RunspaceInvoke();
             sb = null;
             bool bRetVal = false;
             try
@@ -1170,7 +1162,7 @@ namespace BribeVio
             Command command = null;
             using RunspaceInvoke invokeCommand = new RunspaceInvoke();
             sb = null;
-            ExchangeVersionEntity iExchangeVersionEntity = new ExchangeVersionEntity();
+            ExchangeVersionEntity iExchangeVersionEntity = null;
             bool bRetVal = false;
             char[] s = { '.' };
             try
@@ -1224,7 +1216,7 @@ namespace BribeVio
             Command command = null;
             using RunspaceInvoke invokeCommand = new RunspaceInvoke();
             sb = null;
-            ExchangeVersionEntity iExchangeVersionEntity = new ExchangeVersionEntity();
+            ExchangeVersionEntity iExchangeVersionEntity = null;
             bool bRetVal = false;
             char[] s = { '.' };
             try
@@ -1274,7 +1266,7 @@ namespace BribeVio
             Command command = null;
             using RunspaceInvoke invokeCommand = new RunspaceInvoke();
             sb = null;
-            ExchangeVersionEntity iExchangeVersionEntity = new ExchangeVersionEntity();
+            ExchangeVersionEntity iExchangeVersionEntity = null;
             try
             {
                 command = new Command("Get-ExchangeServer");
@@ -1390,7 +1382,6 @@ namespace BribeVio
         {
             Command command = null;
             sb = null;
-            using RunspaceInvoke invokeCommand = new RunspaceInvoke();
             MailBoxCollection iMailBoxCollection = null;
 
             string[] arrMBNames = null;
@@ -1442,7 +1433,6 @@ namespace BribeVio
                         // ToTable materialises the sorted order. The entity array is rebuilt from
                         // the sorted rows, with values trimmed.
                         dataTable = dataView.ToTable();
-                        arrMailBoxEntity = null;
                         arrMailBoxEntity = new MailBoxEntity[dataTable.Rows.Count];
                         for (i = 0; i < dataTable.Rows.Count; i++)
                         {
@@ -1502,7 +1492,7 @@ namespace BribeVio
                 cmdlet = new EMSCmdLet();
                 cmdlet.SetCommand(cmd);
                 cmdlet.CmdletName = CmdLetName.SearchRecoveryDB;
-                SearchRecoveryDBResultEntity entity = (SearchRecoveryDBResultEntity)ExecuteCmdlet();
+                ExecuteCmdlet();
             }
             catch (Exception e)
             {
@@ -1557,7 +1547,7 @@ namespace BribeVio
                 cmdlet = new EMSCmdLet();
                 cmdlet.SetCommand(cmd);
                 cmdlet.CmdletName = CmdLetName.SearchRecoveryDB;
-                SearchRecoveryDBResultEntity entity = (SearchRecoveryDBResultEntity)ExecuteCmdlet();
+                ExecuteCmdlet();
 
             }
             catch (Exception e)
@@ -2537,8 +2527,7 @@ namespace BribeVio
                 foreach (string sID in arrMailID)
                 {
                     id = new Microsoft.Exchange.WebServices.Data.ItemId(sID);
-                    var emailMessage = Microsoft.Exchange.WebServices.Data.EmailMessage.Bind(service, new Microsoft.Exchange.WebServices.Data.ItemId(id.UniqueId.ToString()), new PropertySet(BasePropertySet.IdOnly, ItemSchema.Attachments));
-                    int a = emailMessage.Attachments.Count;
+                    var emailMessage = Microsoft.Exchange.WebServices.Data.EmailMessage.Bind(service, id, new PropertySet(BasePropertySet.IdOnly, ItemSchema.Attachments));
                     foreach (var attachment in emailMessage.Attachments)
                     {
                         if (attachment is FileAttachment)
@@ -2570,16 +2559,14 @@ namespace BribeVio
                                     {
                                         fileNames[j] = System.IO.Path.GetFileName(files[j]);
                                     }
-                                    Int32 nIndexFile = 0;
                                     if (fileNames.Length > 0)
                                     {
                                         foreach (string currfileName in fileNames)
                                         {
-                                            if (currfileName.StartsWith(System.IO.Path.GetFileNameWithoutExtension(sAttachmentName)) && System.IO.Path.GetExtension(fileNames[nIndexFile]) == System.IO.Path.GetExtension(sAttachmentName))
+                                            if (currfileName.StartsWith(System.IO.Path.GetFileNameWithoutExtension(sAttachmentName)) && System.IO.Path.GetExtension(currfileName) == System.IO.Path.GetExtension(sAttachmentName))
                                             {
                                                 nCountSameName++;
                                             }
-                                            nIndexFile++;
                                         }
                                         if (nCountSameName > 0)
                                         {
@@ -2627,7 +2614,6 @@ namespace BribeVio
         public int RestoreEmailsToOriginal(EmailEntity[] arrEmailEntity, string sTargetFolderName)
         {
 
-            FileStream fs = null;
             ImpersonatedUserId targetMailbox = null;
             int nCountEmails = 0;
             ArrayList arrNewEmailEntity = null;
@@ -2689,9 +2675,6 @@ namespace BribeVio
             }
             finally
             {
-                if (fs != null)
-                    fs.Close();
-
                 // Impersonation returns to the Discovery Search Mailbox, as in
                 // RestoreEmailsToTarget.
                 targetMailbox = new ImpersonatedUserId(ConnectingIdType.SmtpAddress, sSMTPAddressDiscovery);
@@ -2972,7 +2955,6 @@ namespace BribeVio
         public string RestoreMailBox(string sRDBName, string sSourceMailBox, string sTargetMailbox, string sTargetFolder, string[] sIncludeFolders)
         {
             Command cmd = null;
-            using RunspaceInvoke invokeCommand = new RunspaceInvoke();
             string sRequestId = string.Empty;
             string sTargetName = string.Empty;
             string sSMTPAddress = null;
@@ -3037,7 +3019,6 @@ namespace BribeVio
         public MailboxRestoreRequestEntity MailboxRestoreRequestStatistics(string sRequestId)
         {
             Command cmd = null;
-            using RunspaceInvoke invokeCommand = new RunspaceInvoke();
             MailboxRestoreRequestEntity iMailboxRestoreRequestEntity = null;
             try
             {
@@ -3061,7 +3042,6 @@ namespace BribeVio
         public void RemoveMailboxRestoreRequest(string sRequestId)
         {
             Command cmd = null;
-            using RunspaceInvoke invokeCommand = new RunspaceInvoke();
             try
             {
                 cmd = new Command("Remove-MailboxRestoreRequest");
@@ -3085,7 +3065,6 @@ namespace BribeVio
         {
             Command cmd = null;
             sb = null;
-            using RunspaceInvoke invokeCommand = new RunspaceInvoke();
             List<string> list = null;
             int nSubFolderParts = 0;
             char[] delim = { '\\' };
@@ -3188,7 +3167,6 @@ namespace BribeVio
         public void NewMailBox(string sName, string sPassword, string sSMTPAddress, string sMailboxDBName)
         {
             Command cmd = null;
-            using RunspaceInvoke invokeCommand = new RunspaceInvoke();
             SecureString iSecuredPassword = null;
             iSecuredPassword = new SecureString();
             foreach (char c in sPassword.ToArray())
@@ -3222,12 +3200,11 @@ namespace BribeVio
         public string[] GetExchangeDomainNames()
         {
             Command cmd = null;
-            using RunspaceInvoke invokeCommand = new RunspaceInvoke();
             sb = null;
             Hashtable hDomainList = new Hashtable();
             string[] arrExchangeDomains = null;
             int i = 0;
-            ExchangeServerEntity entity = new ExchangeServerEntity();
+            ExchangeServerEntity entity = null;
             try
             {
                 cmd = new Command("Get-ExchangeServer");
