@@ -98,8 +98,6 @@ namespace Microsoft.Exchange.WebServices.Data
 
         internal AttachmentCollection(List<Attachment> attachments) { this.attachments = attachments; }
 
-        public int Count { get { return attachments.Count; } }
-
         public IEnumerator<Attachment> GetEnumerator() => attachments.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
